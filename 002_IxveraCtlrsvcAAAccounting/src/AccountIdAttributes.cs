@@ -1,0 +1,21 @@
+namespace Ixvera.Ctlrsvc.AA.Accounting
+{
+    /// <summary>
+    /// All four properties start as empty strings, so a new instance never holds null values.
+    /// </summary>
+    public class AccountIdAttributes
+    {
+        public AccountIdAttributes()
+        {
+            Dummy = string.Empty;
+            AccountId = string.Empty;
+            AccountName = string.Empty;
+            Comment = string.Empty;
+        }
+
+        public string Dummy { get; set; }
+        public string AccountId { get; set; }
+        public string AccountName { get; set; }
+        public string Comment { get; set; }
+    }
+}
