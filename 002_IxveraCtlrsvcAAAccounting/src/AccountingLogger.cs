@@ -10,6 +10,7 @@ using Ixvera.Proglibs.Dus;
 using Ixvera.Services.InstallService;
 using Ixvera.Stushd.InstallService;
 using Ixvera.ctlrsvc.Persist.Types;
+using DateTime = System.DateTime;
 
 namespace Ixvera.Ctlrsvc.AA.Accounting
 {
@@ -538,8 +539,8 @@ namespace Ixvera.Ctlrsvc.AA.Accounting
             // The serial number is padded to nine digits and cut to ten at most, to keep names
             // unique per machine.
             string machineNumber = mConfig.GetSerialnumberInDigits().ToString("D9").Truncate(maxStringLength);
-            string currentAccountLogFilePath = string.Format("{0}\\{1}{2}{3}",
-                                                    mSettings.AccountingLogDirectory, machineNumber, timeStamp, mActiveFileExtension);
+            string currentAccountLogFilePath = string.Format("{0}{4}{1}{2}{3}",
+                                                    mSettings.AccountingLogDirectory, machineNumber, timeStamp, mActiveFileExtension, Path.DirectorySeparatorChar);
             Dus.Trace2(string.Format("currentAccountLogFilePath = {0}", currentAccountLogFilePath));
             return currentAccountLogFilePath;
         }

@@ -22,7 +22,7 @@ namespace Ixvera.Ctlrsvc.AA.Accounting
         private readonly Dictionary<string, SettingFunctions> mSettingsFunctions;
 
         private readonly AccountingServer mAccountingServer;
-        private IServerSession mPersistServerSession;
+        private Ixvera.IFace.Persisti.IServerSession mPersistServerSession;
         private readonly IResource mAccountingSettings;
 
         private IPersistObserver mObserver;
@@ -63,10 +63,9 @@ namespace Ixvera.Ctlrsvc.AA.Accounting
             // GetAccountingBehavior both rely on this map being one-to-one.
             mPersist2Accounti = new Dictionary<RemAccBehaviourEnum, AccountingBehavior>()
             {
-                {RemAccBehaviourEnum.REM_ACC_BEHAVIOUR_SIMUL,   AccountingBehavior.ACC_BEHAVIOUR_SIMUL},
-                {RemAccBehaviourEnum.REM_ACC_BEHAVIOUR_PAGE,    AccountingBehavior.ACC_BEHAVIOUR_PAGE},
-                {RemAccBehaviourEnum.REM_ACC_BEHAVIOUR_JOB,     AccountingBehavior.ACC_BEHAVIOUR_JOB},
-                {RemAccBehaviourEnum.REM_ACC_BEHAVIOUR_NONE,    AccountingBehavior.ACC_BEHAVIOUR_NONE},
+                {RemAccBehaviourEnum.REM_ACC_BEHAVIOUR_DISABLED,    AccountingBehavior.DISABLED},
+                {RemAccBehaviourEnum.REM_ACC_BEHAVIOUR_OPTIONAL,    AccountingBehavior.OPTIONAL},
+                {RemAccBehaviourEnum.REM_ACC_BEHAVIOUR_MANDATORY,   AccountingBehavior.MANDATORY},
             };
 
             // Header format and log directory are read once here and kept as readonly fields, so
@@ -198,10 +197,10 @@ namespace Ixvera.Ctlrsvc.AA.Accounting
         internal void SetAccountingBehavior(AccountingBehavior behavior)
         {
             // The reverse lookup below scans the map for the first key with this value; the map is
-            // one-to-one, so exactly one key matches. NONE is only the starting value before that
+            // one-to-one, so exactly one key matches. DISABLED is only the starting value before that
             // scan.
             Dus.Assert(mPersist2Accounti.ContainsValue(behavior), "Cannot find accounti.AccountingBehaviour." + behavior + " in mPersist2Accounti dictionary");
-            RemAccBehaviourEnum remBehaviour = RemAccBehaviourEnum.REM_ACC_BEHAVIOUR_NONE;
+            RemAccBehaviourEnum remBehaviour = RemAccBehaviourEnum.REM_ACC_BEHAVIOUR_DISABLED;
             foreach (KeyValuePair<Ixvera.ctlrsvc.Persist.Types.RemAccBehaviourEnum, AccountingBehavior> item in mPersist2Accounti)
             {
                 if (item.Value == behavior)
@@ -345,7 +344,7 @@ namespace Ixvera.Ctlrsvc.AA.Accounting
         {
             var listAccountIds = new List<AccountIdAttributes>();
             Dus.Trace2("get list account ids");
-            IResource[] childRes = mAccountingSettings.GetChildResource((int)Ixvera.ctlrsvc.Persist.Types.Resources.RES_LIST_ACCOUNT_IDS).GetAllChildResources();
+            List<IResource> childRes = mAccountingSettings.GetChildResource((int)Ixvera.ctlrsvc.Persist.Types.Resources.RES_LIST_ACCOUNT_IDS).GetAllChildResources();
             foreach (IResource item in childRes)
             {
                 // Every entry must carry ID, name and comment, as written by InsertAccount; a
@@ -566,7 +565,7 @@ namespace Ixvera.Ctlrsvc.AA.Accounting
                     Dus.Trace2($"REM notification: Accounting behavior changed");
                     Dus.Assert(data.IntValue != null, $"Expecting an intValue when ATTR_ACCOUNTING_BEHAVIOUR is changed.");
                     // The indexer throws KeyNotFoundException if the persisted integer is not one
-                    // of the four mapped behaviours; the assert only guarantees the value is
+                    // of the three mapped behaviours; the assert only guarantees the value is
                     // present.
                     mObserver.NotifyAccountingBehaviorChanged(mPersist2Accounti[(Ixvera.ctlrsvc.Persist.Types.RemAccBehaviourEnum)data.IntValue.Value]);
                     break;

@@ -9,7 +9,7 @@ namespace Ixvera.Ctlrsvc.AA.Accounting
     using Ixvera.ctlrsvc.Persist.Types;
     using Ixvera.IFace.Accountsettings;
     using Ixvera.IFace.Accounti;
-    using Ixvera.IFace.AO;
+    using Ixvera.Proglibs.AO;
 
     internal class AccountingServer : IAccountService, IPersistObserver
     {

@@ -4,7 +4,7 @@ using Ixvera.Ctlrsvc.Audit;
 using Ixvera.IFace.Auditi;
 using Ixvera.Proglibs.AO;
 using Ixvera.Proglibs.Dus;
-using Ixvera.Rtlibs.Persist;
+using Ixvera.Ctlrsvc.Aa2.src;
 
 /// <summary>
 /// Front end of the audit trail. Public methods build AuditLogEntry objects and hand all logger

@@ -1,6 +1,8 @@
 using Ixvera.Proglibs.Dus;
 using System.Net;
 using System.Threading;
+using Ixvera.Ctlrsvc.Audit;
+using Ixvera.Ctlrsvc.Aa2.src;
 
 /// <summary>
 /// Runs one background thread that sends audit entries to the syslog collector one at a time,

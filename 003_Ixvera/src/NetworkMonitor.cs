@@ -5,6 +5,8 @@ using System.Net.Sockets;
 using Ixvera.Proglibs.Dus;
 using Timer = System.Timers.Timer;
 using Sandboxed;
+using NetworkAccess = Sandboxed.NetworkAccess;
+using Ixvera.Ctlrsvc.Aa2.src;
 
 public class NetworkAddressReachableEventArgs : EventArgs
   {

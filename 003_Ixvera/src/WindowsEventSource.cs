@@ -10,6 +10,8 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.XPath;
+using Ixvera.Ctlrsvc.Audit;
+using Ixvera.Ctlrsvc.Aa2.src;
 
 /// <summary>
 /// Reads the XML config of channels and event IDs, watches them live, and can replay events created

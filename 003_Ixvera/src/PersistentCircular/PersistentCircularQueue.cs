@@ -4,6 +4,8 @@ using System.Text;
 using System.Threading;
 using System.Xml;
 using Ixvera.Proglibs.Dus;
+using Ixvera.Ctlrsvc.Audit;
+using Ixvera.Ctlrsvc.Aa2.src;
 
 
 namespace PersistentCircular
@@ -51,7 +53,7 @@ namespace PersistentCircular
 
     public void saveAdministration()
     {
-      administration.Save(administrationFileInfo.FullName);
+      administration.Save<PersistentAdministration>(administrationFileInfo.FullName);
     }
 
     public uint PersistentNumberOfDeletedEventsOnFile
@@ -234,12 +236,12 @@ namespace PersistentCircular
               TimeStamp = readEntry.TimeStamp
             };
           }
-          transferredEntry.ToXml(saveLog, startNextEntryOnIndentLevelZero: true);
+          transferredEntry.ToXml(saveLog, generateMessage: true);
         }
 
         while ((readEntry = AuditLogEntry.FromXml(reader)) != null)
         {
-          readEntry.ToXml(saveLog, startNextEntryOnIndentLevelZero: true);
+          readEntry.ToXml(saveLog, generateMessage: true);
         }
       }
     }
@@ -296,7 +298,7 @@ namespace PersistentCircular
             AuditLogEntry readEntry;
             while ((readEntry = AuditLogEntry.FromXml(reader)) != null)
             {
-              readEntry.ToXml(writer, startNextEntryOnIndentLevelZero: false);
+              readEntry.ToXml(writer, generateMessage: false);
               lines++;
             }
           }
@@ -411,7 +413,7 @@ namespace PersistentCircular
 
       using (XmlWriter writer = createWriter(WhichFile.Current))
       {
-        entry.ToXml(writer, startNextEntryOnIndentLevelZero: false);
+        entry.ToXml(writer, generateMessage: false);
         ++EventsOnFile;
       }
 

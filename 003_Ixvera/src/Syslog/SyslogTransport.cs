@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using Ixvera.Proglibs.Dus;
+using Ixvera.Ctlrsvc.Audit;
 
 namespace Syslog
 {

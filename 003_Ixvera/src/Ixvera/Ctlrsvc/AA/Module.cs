@@ -27,7 +27,7 @@ namespace Ixvera.Ctlrsvc.AA
     {
     }
 
-    public void Register()
+    public void InfraRegister()
     {
       Dus.Trace2("Register AuditServer");
 

@@ -6,6 +6,7 @@ using System.Xml;
 using System.Text;
 using PersistentCircular;
 using Sandboxed;
+using NetworkAccess = Sandboxed.NetworkAccess;
 using System.Net;
 using Ixvera.Ctlrsvc.Aa2.src;
 
@@ -74,7 +75,7 @@ namespace Ixvera.Ctlrsvc.Audit
 		{
 			// The queue's startup mode tells a crash restart apart from a normal start.
 			AuditEventIdEx ev = (eventQueue.StartupMode == PersistentCircularQueue.StartMode.UncontrolledShutdown)
-				? AuditEventIdEx.ServiceRestartedAfterCrash : AuditEventIdEx.ServiceStarted;
+				? AuditEventIdEx.ServiceStartedUncontrolled : AuditEventIdEx.ServiceStarted;
 			LogEntry( new AuditLogEntry( ev ) );
 
 			if ( eventQueue.StartupMode == PersistentCircularQueue.StartMode.StorageCorrupted )

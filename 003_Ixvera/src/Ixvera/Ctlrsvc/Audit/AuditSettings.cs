@@ -22,7 +22,7 @@ namespace Ixvera.Ctlrsvc.Audit
     #region instance variables
     public          string                  HostName                { get; private set; }
     public          string                  SerialNumber            { get; private set; } = "0";
-    private readonly IServerSession         mPersistServerSession;
+    private readonly Ixvera.IFace.Persisti.IServerSession mPersistServerSession;
     private          Configuration          mPending                = new Configuration();
     public           Configuration          mCurrent                = new Configuration();
     private          IResource              mExportConfig;

@@ -1,6 +1,7 @@
  namespace Ixvera.Ctlrsvc.AA
 	{
 	using Ixvera.Proglibs.Dus;
+	using AAModule = Ixvera.Ctlrsvc.AA.Module;
 
 	/// <summary>
 	/// Drives the core module and its configuration module through each lifecycle step the host
@@ -84,6 +85,7 @@
 			Dus.Trace2("Disconnect AAServerModule and AAConfigModule");
 			try
 			   {
+				this.mAAModule.Stop();
 				this.mAAModule.Disconnect();
 				this.mAAConfigModule.Disconnect();
 			   }

@@ -27,7 +27,7 @@ namespace Ixvera.Ctlrsvc.AA.Config
         /// </summary>
         private readonly Dictionary<RemAuthenticationModeTypeEnum, AuthenticationMode> mAuthenticationModePersist2Aai = new Dictionary<RemAuthenticationModeTypeEnum, AuthenticationMode>{{RemAuthenticationModeTypeEnum.network, AuthenticationMode.NETWORK},{RemAuthenticationModeTypeEnum.local, AuthenticationMode.LOCAL},{RemAuthenticationModeTypeEnum.mixed, AuthenticationMode.MIXED}};
         private IPersist mPersistServer;
-        private IServerSession mPersistServerSession;
+        private Ixvera.IFace.Persisti.IServerSession mPersistServerSession;
         private readonly IResource mAaSettings;
         private readonly IResource mAccountingSettings;
         private readonly IResource mCtlrsvcSettings;

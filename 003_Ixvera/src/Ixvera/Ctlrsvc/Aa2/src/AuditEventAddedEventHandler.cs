@@ -1,3 +1,5 @@
+using Ixvera.Ctlrsvc.Audit;
+
 namespace Ixvera.Ctlrsvc.Aa2.src
 {
     /// <summary>

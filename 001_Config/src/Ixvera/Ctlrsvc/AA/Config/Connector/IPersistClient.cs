@@ -114,7 +114,7 @@ namespace Ixvera.Ctlrsvc.AA.Config.Connector
         /// Sets the audit server session.
         /// </summary>
         /// <param name="audiServerSession"></param>
-        void SetAuditServerSession(IServerSession audiServerSession);
+        void SetAuditServerSession(Ixvera.IFace.Auditi.IServerSession audiServerSession);
 
         /// <summary>
         /// Retreives the list of groups
