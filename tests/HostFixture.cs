@@ -8,6 +8,9 @@ using Ixvera.Ctlrsvc.AA.Accounting;
 using Ixvera.IFace.Pri2;
 using Xunit;
 
+// The modules, the persist store and the audit queue's bookkeeping are one per process.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>
 /// Starts both modules through the host once, in a clean audit log folder under the test output
 /// folder, as the controller would, and stops them at the end.
