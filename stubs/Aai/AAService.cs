@@ -31,37 +31,8 @@ namespace Ixvera.IFace.Aai
     /// <summary>
     /// Holds the one AA service of the process.
     /// </summary>
-    public static class AAServiceConnector
+    public sealed class AAServiceConnector : Connector<IAAService>
     {
-        private static readonly object mLock = new object();
-        private static IAAService mServer;
-
-        public static void RegisterServer(IAAService server)
-        {
-            lock (mLock)
-            {
-                mServer = server;
-            }
-        }
-
-        public static void UnregisterServer()
-        {
-            lock (mLock)
-            {
-                mServer = null;
-            }
-        }
-
-        /// <summary>
-        /// Returns the registered service, or null when none is registered.
-        /// </summary>
-        public static IAAService Connect()
-        {
-            lock (mLock)
-            {
-                return mServer;
-            }
-        }
     }
 
     /// <summary>
