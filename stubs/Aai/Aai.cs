@@ -68,16 +68,6 @@ namespace Ixvera.IFace.Aai
         GROUP_DOES_NOT_EXIST
     }
 
-    /// <summary>
-    /// What a user's SAM licence is bound to.
-    /// </summary>
-    public enum aaLicenseBindingType
-    {
-        None,
-        SerialNumber,
-        HardwareHash
-    }
-
     public enum DomainAuthenticationStrategy
     {
         SIMPLE,
