@@ -588,14 +588,12 @@ public class AuditServer : IAuditService
 		Dus.Trace2();
 		mActiveObject.Schedule(() =>
 		{
-			// A single entry is resolved once and reused for every item. LogEntry is called after
-			// each change of Result, Item and ItemValue, so each item gives its own log line. An
-			// empty list logs nothing.
-			var entry = new AuditLogEntry(AuditEventIdEx.ConfigurationChanged) { UserName = requestedBy.UserPrincipalName };
-			mLogger.Value.ResolveEntry(ref entry, requestedBy.HostAddress);
-
+			// Each item gets an entry of its own, so each item gives its own log line (the logger
+			// keeps the last entry to drop duplicates). An empty list logs nothing.
 			foreach (var item in items)
 			{
+				var entry = new AuditLogEntry(AuditEventIdEx.ConfigurationChanged) { UserName = requestedBy.UserPrincipalName };
+				mLogger.Value.ResolveEntry(ref entry, requestedBy.HostAddress);
 				entry.Result = item.Outcome.ToString();
 				entry.Item = item.Item;
 				entry.ItemValue = item.NewValue;
