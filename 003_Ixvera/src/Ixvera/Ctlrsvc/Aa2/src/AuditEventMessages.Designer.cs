@@ -51,9 +51,9 @@ namespace Ixvera.Ctlrsvc.Aa2.src {
             }
         }
 
-        internal static string EditAdminPassword {
+        internal static string EditUserPassword {
             get {
-                return ResourceManager.GetString("EditAdminPassword", resourceCulture);
+                return ResourceManager.GetString("EditUserPassword", resourceCulture);
             }
         }
 
@@ -303,9 +303,9 @@ namespace Ixvera.Ctlrsvc.Aa2.src {
             }
         }
 
-        internal static string SendAdminPasswordResetEmail {
+        internal static string SendUserPasswordResetEmail {
             get {
-                return ResourceManager.GetString("SendAdminPasswordResetEmail", resourceCulture);
+                return ResourceManager.GetString("SendUserPasswordResetEmail", resourceCulture);
             }
         }
 
