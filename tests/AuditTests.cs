@@ -245,8 +245,7 @@ public class AuditTests
     [Fact]
     public void QueueRecoversItsLogAndCountersAtStart()
     {
-        Assert.True(mFixture.Host.Stop());
-        try
+        WhileStopped(() =>
         {
             // A trim that broke off before the log was deleted: the log is whole, the copy goes.
             PersistentCircularQueue queue = Queue(Lines("a", "b", "c"), trim: Lines("c"), deleted: 2, exported: 2);
@@ -269,18 +268,13 @@ public class AuditTests
             queue = Queue(Lines("a") + "<event datetime=");
             Assert.Equal(PersistentCircularQueue.StartMode.StorageCorrupted, queue.StartupMode);
             Assert.Equal("", OnFile());
-        }
-        finally
-        {
-            Assert.True(mFixture.Host.Start());
-        }
+        });
     }
 
     [Fact]
     public void QueueOverwritesTheOldestAndTrimsPastTheThreshold()
     {
-        Assert.True(mFixture.Host.Stop());
-        try
+        WhileStopped(() =>
         {
             PersistentCircularQueue queue = Queue(Lines("1", "2", "3"), max: 3, trimAfter: 2);
             bool[] first = new bool[3];
@@ -297,18 +291,13 @@ public class AuditTests
             List<XElement> written = Write(queue);
             Assert.Equal("EventOverwritten 4 5 6", Names(written));
             Assert.Equal(new DateTimeOffset(2024, 5, 1, 10, 0, 2, TimeSpan.Zero), DateTimeOffset.Parse(written[0].Parent.Attribute("datetime").Value));
-        }
-        finally
-        {
-            Assert.True(mFixture.Host.Start());
-        }
+        });
     }
 
     [Fact]
     public void QueueCountsEachHandedOutEntryOnceWhenDelivered()
     {
-        Assert.True(mFixture.Host.Stop());
-        try
+        WhileStopped(() =>
         {
             PersistentCircularQueue queue = Queue(Lines("a", "b"), max: 2);
             Assert.Equal("a", queue.getNextEventForExport().Item);
@@ -329,11 +318,7 @@ public class AuditTests
             queue.setExportSuccesful();
             Assert.Equal("0 0", Counters(queue));
             Assert.Empty(Write(queue));
-        }
-        finally
-        {
-            Assert.True(mFixture.Host.Start());
-        }
+        });
     }
 
     [Fact]
@@ -486,6 +471,21 @@ public class AuditTests
         public string Query(XmlNode sourceNode, DateTime since)
         {
             return createQueryString(sourceNode, since);
+        }
+    }
+
+    // The queue's bookkeeping is one per process: a test's own queue runs while the host is
+    // stopped.
+    private void WhileStopped(Action action)
+    {
+        Assert.True(mFixture.Host.Stop());
+        try
+        {
+            action();
+        }
+        finally
+        {
+            Assert.True(mFixture.Host.Start());
         }
     }
 
