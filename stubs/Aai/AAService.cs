@@ -1,8 +1,6 @@
 // Stand-in for the controller's AA authentication service (another part of the controller) and
 // its connector: the host registers one AAService, a client connects, registers and takes the
 // password handler from its session.
-using System.Collections.Generic;
-
 namespace Ixvera.IFace.Aai
 {
     /// <summary>
@@ -36,52 +34,34 @@ namespace Ixvera.IFace.Aai
     }
 
     /// <summary>
-    /// The AA service: it keeps its registered clients and gives every session the service's one
-    /// password handler, which stays usable after the session is unregistered.
+    /// The AA service: every session gets the service's one password handler, which stays usable
+    /// after the session is unregistered.
     /// </summary>
     public class AAService : IAAService
     {
-        private readonly object mLock = new object();
-        private readonly List<Session> mSessions = new List<Session>();
         private readonly IPasswordHandler mPasswordHandler = new PasswordHandler();
 
         public IServerSession RegisterClient(string clientName)
         {
-            var session = new Session(this, clientName);
-            lock (mLock)
-            {
-                mSessions.Add(session);
-            }
-            return session;
-        }
-
-        private void Unregister(Session session)
-        {
-            lock (mLock)
-            {
-                mSessions.Remove(session);
-            }
+            return new Session(mPasswordHandler);
         }
 
         private sealed class Session : IServerSession
         {
-            private readonly AAService mService;
-            private readonly string mClientName;
+            private readonly IPasswordHandler mPasswordHandler;
 
-            public Session(AAService service, string clientName)
+            public Session(IPasswordHandler passwordHandler)
             {
-                mService = service;
-                mClientName = clientName;
+                mPasswordHandler = passwordHandler;
             }
 
             public IPasswordHandler GetPasswordHandler()
             {
-                return mService.mPasswordHandler;
+                return mPasswordHandler;
             }
 
             public void Unregister()
             {
-                mService.Unregister(this);
             }
         }
 

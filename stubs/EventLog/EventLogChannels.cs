@@ -11,8 +11,7 @@ namespace System.Diagnostics.Eventing.Reader
 {
     public enum PathType
     {
-        LogName = 1,
-        FilePath = 2
+        LogName = 1
     }
 
     /// <summary>
@@ -38,14 +37,6 @@ namespace System.Diagnostics.Eventing.Reader
 
         public EventLogQuery(string path, PathType pathType, string query)
         {
-            if (path == null)
-            {
-                throw new ArgumentNullException(nameof(path));
-            }
-            if (pathType != PathType.LogName)
-            {
-                throw new NotSupportedException("Only channels (PathType.LogName) are supported");
-            }
             Match match = queryForm.Match(query ?? "");
             if (!match.Success)
             {
@@ -93,21 +84,12 @@ namespace System.Diagnostics.Eventing.Reader
         /// </summary>
         public static void Write(string channel, string provider, int eventId, params KeyValuePair<string, string>[] data)
         {
-            if (channel == null)
-            {
-                throw new ArgumentNullException(nameof(channel));
-            }
-            if (provider == null)
-            {
-                throw new ArgumentNullException(nameof(provider));
-            }
-
             EventRecord record;
             List<EventLogWatcher> listeners = new List<EventLogWatcher>();
             lock (storeLock)
             {
                 // Taken under the lock so the store's order is also the order of creation times.
-                record = new EventRecord(channel, provider, eventId, DateTime.UtcNow, data ?? new KeyValuePair<string, string>[0]);
+                record = new EventRecord(channel, provider, eventId, DateTime.UtcNow, data);
                 records.Add(record);
                 foreach (EventLogWatcher watcher in watchers)
                 {

@@ -35,7 +35,7 @@ namespace System.Diagnostics.Eventing.Reader
             ProviderName = provider;
             Id = eventId;
             SystemTime = systemTime;
-            this.data = (KeyValuePair<string, string>[])data.Clone();
+            this.data = data;
             List<EventProperty> properties = new List<EventProperty>();
             foreach (KeyValuePair<string, string> item in this.data)
             {
@@ -169,7 +169,7 @@ namespace System.Diagnostics.Eventing.Reader
 
         public EventLogWatcher(EventLogQuery eventQuery)
         {
-            Query = eventQuery ?? throw new ArgumentNullException(nameof(eventQuery));
+            Query = eventQuery;
         }
 
         public event EventHandler<EventRecordWrittenEventArgs> EventRecordWritten;

@@ -53,7 +53,7 @@ namespace Ixvera.IFace.Persisti
             Root = new PersistResource(this, 0);
             foreach (XElement element in XDocument.Load(seedFile).Root.Elements("Resource"))
             {
-                Root.AddSeed(LoadResource(element, seedFile));
+                Root.AddChildResource(LoadResource(element, seedFile));
             }
         }
 
@@ -153,7 +153,7 @@ namespace Ixvera.IFace.Persisti
             }
             foreach (XElement child in element.Elements("Resource"))
             {
-                resource.AddSeed(LoadResource(child, seedFile));
+                resource.AddChildResource(LoadResource(child, seedFile));
             }
             return resource;
         }
@@ -178,7 +178,6 @@ namespace Ixvera.IFace.Persisti
     internal sealed class PersistSession : IServerSession
     {
         private readonly PersistStore mStore;
-        private volatile bool mRegistered = true;
 
         internal PersistSession(PersistStore store)
         {
@@ -187,19 +186,16 @@ namespace Ixvera.IFace.Persisti
 
         public IResource GetRoot()
         {
-            CheckRegistered();
             return mStore.Root;
         }
 
         public IResource GetResourceByPath(string path, out bool found)
         {
-            CheckRegistered();
             return mStore.Root.GetChildResourceByPath(path, out found);
         }
 
         public IResource CreateResource(int resourceType, ResourceProperties properties, out bool created)
         {
-            CheckRegistered();
             created = true;
             return new PersistResource(mStore, resourceType);
         }
@@ -226,7 +222,6 @@ namespace Ixvera.IFace.Persisti
 
         public void UnregisterClient()
         {
-            mRegistered = false;
         }
 
         /// <summary>
@@ -234,7 +229,6 @@ namespace Ixvera.IFace.Persisti
         /// </summary>
         private bool ResolveAttributePath(string path, out PersistResource resource, out int attributeId)
         {
-            CheckRegistered();
             resource = null;
             attributeId = 0;
             if (path.StartsWith("rem:", StringComparison.Ordinal))
@@ -250,21 +244,12 @@ namespace Ixvera.IFace.Persisti
             resource = (PersistResource)mStore.Root.GetChildResourceByPath(lastSlash < 0 ? "" : path.Substring(0, lastSlash), out found);
             return found;
         }
-
-        private void CheckRegistered()
-        {
-            if (!mRegistered)
-            {
-                throw new InvalidOperationException("Persist session used after UnregisterClient");
-            }
-        }
     }
 
     internal sealed class PersistResource : IResource
     {
         private readonly PersistStore mStore;
         private readonly int mType;
-        private PersistResource mParent;
         private readonly List<PersistResource> mChildren = new List<PersistResource>();
         private readonly Dictionary<int, string> mAttributes = new Dictionary<int, string>();
         private readonly List<INotifyAttribute> mSubscribers = new List<INotifyAttribute>();
@@ -507,13 +492,7 @@ namespace Ixvera.IFace.Persisti
         {
             lock (mStore.Lock)
             {
-                var resource = child as PersistResource;
-                if (!CanAttach(resource))
-                {
-                    return false;
-                }
-                resource.mParent = this;
-                mChildren.Add(resource);
+                mChildren.Add((PersistResource)child);
                 return true;
             }
         }
@@ -522,13 +501,7 @@ namespace Ixvera.IFace.Persisti
         {
             lock (mStore.Lock)
             {
-                var resource = child as PersistResource;
-                if (resource == null || !mChildren.Remove(resource))
-                {
-                    return false;
-                }
-                resource.mParent = null;
-                return true;
+                return mChildren.Remove((PersistResource)child);
             }
         }
 
@@ -536,13 +509,7 @@ namespace Ixvera.IFace.Persisti
         {
             lock (mStore.Lock)
             {
-                List<PersistResource> matching = mChildren.FindAll(child => child.HasValue(attributeId, value, stored => stored));
-                foreach (PersistResource child in matching)
-                {
-                    mChildren.Remove(child);
-                    child.mParent = null;
-                }
-                return matching.Count > 0;
+                return mChildren.RemoveAll(child => child.HasValue(attributeId, value, stored => stored)) > 0;
             }
         }
 
@@ -550,16 +517,12 @@ namespace Ixvera.IFace.Persisti
         {
             lock (mStore.Lock)
             {
-                var oldResource = oldChild as PersistResource;
-                var newResource = newChild as PersistResource;
-                int index = oldResource == null ? -1 : mChildren.IndexOf(oldResource);
-                if (index < 0 || !CanAttach(newResource))
+                int index = mChildren.IndexOf((PersistResource)oldChild);
+                if (index < 0)
                 {
                     return false;
                 }
-                oldResource.mParent = null;
-                newResource.mParent = this;
-                mChildren[index] = newResource;
+                mChildren[index] = (PersistResource)newChild;
                 return true;
             }
         }
@@ -568,34 +531,8 @@ namespace Ixvera.IFace.Persisti
         {
             lock (mStore.Lock)
             {
-                mChildren.ForEach(child => child.mParent = null);
                 mChildren.Clear();
             }
-        }
-
-        internal void AddSeed(PersistResource child)
-        {
-            child.mParent = this;
-            mChildren.Add(child);
-        }
-
-        /// <summary>
-        /// Only a detached resource of this store that is not this resource or one above it.
-        /// </summary>
-        private bool CanAttach(PersistResource resource)
-        {
-            if (resource == null || resource.mStore != mStore || resource.mParent != null || resource == mStore.Root)
-            {
-                return false;
-            }
-            for (PersistResource above = this; above != null; above = above.mParent)
-            {
-                if (above == resource)
-                {
-                    return false;
-                }
-            }
-            return true;
         }
 
         #endregion
