@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Xml.Linq;
 using Ixvera.Ctlrsvc.AA.Accounting;
 using Ixvera.IFace.Accounti;
 using Ixvera.IFace.Accountsettings;
@@ -40,7 +41,8 @@ public class AccountingTests
         { Rem + "ATTR_FIELD_SEPARATOR", ";" },
         { Rem + "ATTR_JOBNAME_HIDING_ENABLED", "REM_BOOL_ENUM_FALSE" },
         { Rem + "ATTR_USERNAME_HIDING_ENABLED", "REM_BOOL_ENUM_FALSE" },
-        { Rem + "ATTR_ACCOUNTING_LOG_DIRECTORY", "c:/ixvera/apps/accounting" },
+        { Rem + "ATTR_ACCOUNTING_LOG_DIRECTORY", XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PersistSeed.xml")).Descendants("Attribute")
+            .Single(attribute => (string)attribute.Attribute("id") == "ATTR_ACCOUNTING_LOG_DIRECTORY").Attribute("value").Value },
     };
 
     private readonly HostFixture mFixture;
@@ -106,6 +108,9 @@ public class AccountingTests
         Assert.Equal(Result.OK, session.GetAccountidFile(written));
         Assert.Equal(new[] { "4312;accountid;accountname;comment", "4313;A11;Alice;first", "4313;B11;Bob;" }, File.ReadAllLines(written));
         Assert.Equal(Result.OK, session.SetAccountidFile(written));
+        Result unwritable = Result.OK;
+        new Thread(() => unwritable = session.GetAccountidFile(Path.Combine(NewFolder(), "none", "ids.csv"))) { IsBackground = true }.Start();
+        Until(() => unwritable == Result.UNABLE_TO_SAVE_FILE);
 
         Assert.Equal(Result.BAD_SYNTAX_IN_FILE, session.SetAccountidFile(IdFile("4312;accountid\n")));
         Assert.Equal(Result.FILENAME_UNAVAILABLE, session.SetAccountidFile(Path.Combine(NewFolder(), "none.csv")));
@@ -475,7 +480,8 @@ public class AccountingTests
     [Fact]
     public void OldestFilesGoWhenMoreThanOneHundredWouldStay()
     {
-        string folder = NewFolder();
+        // The seed's own folder, so that a restart there keeps the current period's file.
+        string folder = SeedSettings[Rem + "ATTR_ACCOUNTING_LOG_DIRECTORY"];
         var earlier = Enumerable.Range(0, 99).Select(day => new System.DateTime(2020, 1, 2).AddDays(day).ToString("yyyyMMdd")).ToList();
         earlier.AddRange(new[] { "2019W52", "2019M12", "2020M01" });
         earlier.ForEach(period => File.WriteAllText(Path.Combine(folder, Serial() + period + ".CSV"), "4302;documentid\r\n"));
@@ -499,6 +505,7 @@ public class AccountingTests
         finally
         {
             BackToSeed(folder);
+            Directory.CreateDirectory(folder);
         }
     }
 

@@ -279,14 +279,14 @@ namespace Ixvera.Ctlrsvc.AA.Accounting
                     // method called to verify if Accounting UTF-8 Header is on and use the proper encoding to open the account ID file for writing
                     var encodingUtf = mPersistClient.Value.GetAccountingUtf8Header() ? Encoding.UTF8 : Encoding.Default;
 
-                    // make the account ID file including the header
-                    AccountIdFileWriteHeader(accountIdFile, separator, encodingUtf);
-
                     var list = mPersistClient.Value.GetListAccountIds();
 
                     Dus.Trace2($"Going to write {list.Count} items");
                     try
                     {
+                        // make the account ID file including the header
+                        AccountIdFileWriteHeader(accountIdFile, separator, encodingUtf);
+
                         // open the file for appending (true)
                         using (var file = new StreamWriter(accountIdFile, true, encodingUtf))
                         {
