@@ -174,6 +174,9 @@ public class ConfigTests
         Assert.Equal(new List<Privilege> { Privilege.PRIV_FDC }, mConfig.GetGroupPrivileges(new List<int> { groupB }));
         Assert.Equal(new List<Privilege> { Privilege.PRIV_ALARM_ACK },
             mConfig.GetGroupPrivileges("corp.example.com", new List<string> { domainGroup.DistinguishedName }));
+
+        mConfig.RemoveGroups(new List<int> { groupA });
+        Assert.Equal(new[] { groupB }, mConfig.GetUserGroupMembership(user));
     }
 
     // Job 18
@@ -202,6 +205,8 @@ public class ConfigTests
         Assert.Equal(table.Size, mConfig.GetEmailAddressList().Size);
         read = mConfig.GetEmailAddresses(ruid, true).Single();
         Assert.Equal(ruid + "@example.com", read.UserDisplayName);
+        mConfig.DeleteEmailAddresses(new List<EmailRecipient> { read });
+        Assert.Empty(mConfig.GetEmailAddresses(ruid, true));
     }
 
     [Fact]

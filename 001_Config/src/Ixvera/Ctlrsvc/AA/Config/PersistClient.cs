@@ -200,15 +200,15 @@ namespace Ixvera.Ctlrsvc.AA.Config
         }
 
         /// <summary>
-        /// Finds the first stored entry whose address, RUID and comment all equal the recipient's
-        /// fields exactly. The comparisons are case-sensitive and ordinal.
+        /// Finds the first stored entry whose address, RUID and display name as read all equal the
+        /// recipient's fields exactly. The comparisons are case-sensitive and ordinal.
         /// </summary>
         private IResource GetCorrespondingResource(EmailRecipient addr, IResource addressList)
         {
             return addressList.GetAllChildResources()
                 .Where(res => addr.EmailAdddress.Equals(res.GetStringAttribute((int)ATTR_EMAIL)))
                 .Where(res => addr.UserId.Equals(res.GetStringAttribute((int)ATTR_EMAIL_RUID)))
-                .Where(res => addr.UserDisplayName.Equals(res.GetStringAttribute((int)ATTR_EMAIL_COMMENT)))
+                .Where(res => addr.UserDisplayName.Equals(CreateEmailRecipient(res).UserDisplayName))
                 .FirstOrDefault();
         }
 
@@ -830,6 +830,9 @@ namespace Ixvera.Ctlrsvc.AA.Config
             ids.ForEach(id =>
             {
                 mGroupList.RemoveChildResourceByAttributeValue((int)ATTR_LGID, id.ToString());
+                mUserList.GetAllChildResources()
+                    .ConvertAll(userRes => userRes.GetChildResource(10))
+                    .ForEach(memberOfList => memberOfList.RemoveChildResourceByAttributeValue((int)ATTR_LGID, id.ToString()));
             });
         }
 
