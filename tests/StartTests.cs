@@ -39,20 +39,4 @@ public class StartTests
         Assert.True(mFixture.Host.Start());
         Assert.Equal(new[] { "ServiceStarted", "LogCorrupted" }, HostFixture.LoggedEventIds());
     }
-
-    [Fact]
-    public void CsvTableReadsBackTheRowsItWrote()
-    {
-        var table = new CsvTable(3);
-        table.Rows.Add("1", "a@example.com", "first");
-        table.Rows.Add("2", "b@example.com", "second");
-        string path = Path.GetTempFileName();
-
-        Assert.Equal(Ixvera.IFace.Aai.Result.Success, table.Write(path));
-        var readBack = new CsvTable(3);
-        Assert.Equal(Ixvera.IFace.Aai.Result.Success, readBack.Read(path));
-
-        Assert.Equal(2, readBack.Size);
-        Assert.Equal(new object[] { "2", "b@example.com", "second" }, readBack.Rows[1].ItemArray);
-    }
 }

@@ -110,7 +110,7 @@ namespace Ixvera.IFace.Persisti
         IResource CreateChildResource(int resourceType, ResourceProperties properties, out bool created);
 
         /// <summary>
-        /// Attaches a resource made by IServerSession.CreateResource; false when it has a parent.
+        /// Attaches a resource made by IServerSession.CreateResource.
         /// </summary>
         bool AddChildResource(IResource child);
         bool RemoveChildResource(IResource child);

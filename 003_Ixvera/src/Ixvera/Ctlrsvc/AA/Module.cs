@@ -53,7 +53,7 @@ namespace Ixvera.Ctlrsvc.AA
     }
 
     /// <summary>
-    /// Requires Register() to have run first, since mAuditServer is otherwise null. Terminate()
+    /// Requires InfraRegister() to have run first, since mAuditServer is otherwise null. Terminate()
     /// also clears it.
     /// </summary>
     public void Connect()
