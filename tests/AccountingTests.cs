@@ -135,7 +135,7 @@ public class AccountingTests
             var session = Session();
             session.LogAccountJobData(new SubmitterInfo(), Job("J12"));
             string log = Path.Combine(folder, Serial() + System.DateTime.Today.ToString("yyyyMMdd") + ".ACL");
-            Until(() => File.Exists(log) && File.ReadAllLines(log).Length == 2);
+            Until(() => File.Exists(log) && Lines(log).Length == 2);
             Assert.StartsWith("4302,documentid,jobid,jobtype,jobname,printmode,", File.ReadAllLines(log)[0]);
             Assert.StartsWith("4303,doc,J12,IP,***,,", File.ReadAllLines(log)[1]);
 
@@ -434,7 +434,7 @@ public class AccountingTests
         {
             Restart(true, folder);
             Session().LogAccountJobData(new SubmitterInfo(), Job("P1"));
-            Until(() => FileNames(folder).SequenceEqual(new[] { daily + ".ACL" }) && File.ReadAllLines(Path.Combine(folder, daily + ".ACL")).Length == 2);
+            Until(() => FileNames(folder).SequenceEqual(new[] { daily + ".ACL" }) && Lines(Path.Combine(folder, daily + ".ACL")).Length == 2);
 
             Set(NewFile, "REMOTEACCOUNT_NEWFILE_WEEKLY");
             Until(() => FileNames(folder).SequenceEqual(new[] { daily + ".CSV", weekly + ".ACL" }));
@@ -468,7 +468,7 @@ public class AccountingTests
             Assert.Equal(2, File.ReadAllLines(Path.Combine(folder, Serial() + "20200102.CSV")).Length);
 
             Session().LogAccountJobData(new SubmitterInfo(), Job("C1"));
-            Until(() => File.ReadAllLines(current).Length == 3);
+            Until(() => Lines(current).Length == 3);
             Assert.StartsWith("4303,doc,C1,", File.ReadAllLines(current)[2]);
         }
         finally
@@ -658,6 +658,17 @@ public class AccountingTests
     private static List<string> FileNames(string folder)
     {
         return Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(name => name, StringComparer.Ordinal).ToList();
+    }
+
+    /// <summary>
+    /// The lines of a log file, read so that the worker's append to it while polling still opens.
+    /// </summary>
+    private static string[] Lines(string path)
+    {
+        using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+        {
+            return reader.ReadToEnd().Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+        }
     }
 
     private static AccountingStruct Job(string jobId)
