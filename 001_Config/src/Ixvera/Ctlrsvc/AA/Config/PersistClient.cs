@@ -829,10 +829,9 @@ namespace Ixvera.Ctlrsvc.AA.Config
         {
             ids.ForEach(id =>
             {
+                // Emptying the group first takes it out of its members' lists.
+                SetGroupMembers(id, new List<int>(), out _);
                 mGroupList.RemoveChildResourceByAttributeValue((int)ATTR_LGID, id.ToString());
-                mUserList.GetAllChildResources()
-                    .ConvertAll(userRes => userRes.GetChildResource(10))
-                    .ForEach(memberOfList => memberOfList.RemoveChildResourceByAttributeValue((int)ATTR_LGID, id.ToString()));
             });
         }
 
