@@ -258,16 +258,27 @@ public class AuditTests
             Assert.Equal("c d", OnFile());
             Assert.Equal("0 2", Counters(queue));
 
+            // Clearing it counts nothing as exported: the next entry goes out.
+            queue.clearAll();
+            bool first = false;
+            queue.addEntry(Raw("e"), ref first);
+            Assert.Equal("e", queue.getNextEventForExport().Item);
+
             // Counters past the events on file, and more events than allowed.
             queue = Queue(Lines("a", "b", "c", "d", "e"), deleted: 9, exported: 1, max: 3);
             Assert.Equal("2 2", Counters(queue));
             Assert.Equal(PersistentCircularQueue.StartMode.UncontrolledShutdown, queue.StartupMode);
             Assert.Equal(new DateTimeOffset(2024, 5, 1, 10, 0, 4, TimeSpan.Zero), new DateTimeOffset(queue.LastTimeStampPreviousSession));
 
-            // A damaged last entry: the log starts anew.
-            queue = Queue(Lines("a") + "<event datetime=");
+            // A damaged last entry: the log starts anew, with no marker before its first entry.
+            queue = Queue(Lines("a") + "<event datetime=", reason: DeleteReason.Exported);
             Assert.Equal(PersistentCircularQueue.StartMode.StorageCorrupted, queue.StartupMode);
             Assert.Equal("", OnFile());
+            queue.addEntry(Raw("b"), ref first);
+            Assert.Equal("b", Names(Write(queue)));
+
+            // An empty log after deletions has no entry to mark.
+            Assert.Empty(Write(Queue("", reason: DeleteReason.Overwritten)));
         });
     }
 
@@ -352,6 +363,7 @@ public class AuditTests
         };
         Assert.Equal("CEF:0|Ixvera|PRISMAsync|1.0|hcd:Login|User logged in.|3| suser=system src=127.0.0.1 shost=localhost duser=bob cs1Label=Warnings "
             + "cs1=x\\=1 outcome=Success deviceCustomDate1Label=serverTime deviceCustomDate1=12:00 end=1577836800000", login.ToCEF());
+        Assert.Contains(" shost=a\\nb\\rc\\nd ", new AuditLogEntry(AuditEventIdEx.Login) { HostName = "a\nb\rc\r\nd" }.ToCEF());
         Assert.Equal("0 1 3 5 7", string.Join(" ", Severities().Select(v => new AuditLogEntry(AuditEventIdEx.Login) { Severity = v }.ToCEF().Split('|')[6])));
     }
 
@@ -630,11 +642,12 @@ public class AuditTests
     }
 
     // A queue in a new folder, from a log, a trim copy and counters on file.
-    private PersistentCircularQueue Queue(string log, string trim = null, uint deleted = 0, uint exported = 0, uint max = 10, uint trimAfter = 10)
+    private PersistentCircularQueue Queue(string log, string trim = null, uint deleted = 0, uint exported = 0, uint max = 10, uint trimAfter = 10,
+        DeleteReason reason = DeleteReason.NoneDeleted)
     {
         mFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")) + "/";
         Directory.CreateDirectory(mFolder);
-        new PersistentAdministration { NumberOfDeletedEventsOnFile = deleted, NumberOfExportedEventsOnFile = exported }
+        new PersistentAdministration { NumberOfDeletedEventsOnFile = deleted, NumberOfExportedEventsOnFile = exported, LastDeleteReason = reason }
             .Save<PersistentAdministration>(mFolder + "PersistentAdministration.xml");
         if (log != null)
         {

@@ -16,6 +16,7 @@ public class LiveExport
     private NetworkMonitor networkMonitor;
     private ManualResetEvent networkWait;
     object configureLock = new object();
+    object gateLock = new object();
 
     public LiveExport(AuditLogger auditLogger)
     {
@@ -37,7 +38,9 @@ public class LiveExport
       else
       {
         // The gate is closed only while export is enabled; after Enable is set to false it stays
-        // open, so the exiting thread cannot block on it.
+        // open, so the exiting thread cannot block on it. gateLock keeps Enable from turning
+        // false, and so its Set, between the check and the Reset.
+        lock (gateLock)
         if(enabled)
         {
           networkWait.Reset();
@@ -62,7 +65,8 @@ public class LiveExport
             {
               Dus.Trace2("Warning: previous thread still active");
               // A previous thread may still be inside Send; the wait is capped at 5 s, and a new
-              // thread is started even if the old one has not ended.
+              // thread is started even if the old one has not ended. The old one then leaves its
+              // loop, as it is no longer exporterThread.
               exporterThread.Join(5000);
               Dus.Trace2(string.Format("Active after waiting: {0}", exporterThread.IsAlive));
             }
@@ -73,7 +77,7 @@ public class LiveExport
           }
           else
           {
-            enabled = false;
+            lock (gateLock) enabled = false;
             // Wakes a thread blocked on networkWait so it can see enabled == false and exit its
             // loop.
             networkWait.Set();
@@ -123,7 +127,7 @@ public class LiveExport
     /// </summary>
     private void LogExporter()
     {
-      while (enabled)
+      while (enabled && exporterThread == Thread.CurrentThread)
       {
         // An entry that failed to send is kept and retried before any newer one is fetched, so the
         // collector receives entries in order and none are skipped.

@@ -51,7 +51,7 @@ internal class WindowsEventSource : AuditEventSource
 
             try
             {
-                EventLogReader reader = new EventLogReader(query);
+                using (EventLogReader reader = new EventLogReader(query))
                 // ReadEvent returns null once the query is exhausted.
                 for (EventRecord eventRecord = reader.ReadEvent(); eventRecord != null; eventRecord = reader.ReadEvent())
                 {

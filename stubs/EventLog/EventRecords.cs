@@ -122,7 +122,7 @@ namespace System.Diagnostics.Eventing.Reader
     /// Reads the records of the query's channel that match it, oldest first, as they were when
     /// the reader was made.
     /// </summary>
-    public class EventLogReader
+    public class EventLogReader : IDisposable
     {
         readonly List<EventRecord> results;
         int next;
@@ -140,6 +140,17 @@ namespace System.Diagnostics.Eventing.Reader
             lock (results)
             {
                 return next < results.Count ? results[next++] : null;
+            }
+        }
+
+        /// <summary>
+        /// Ends the query; later reads give null.
+        /// </summary>
+        public void Dispose()
+        {
+            lock (results)
+            {
+                results.Clear();
             }
         }
     }

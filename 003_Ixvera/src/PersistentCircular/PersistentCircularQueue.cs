@@ -153,6 +153,9 @@ namespace PersistentCircular
         lastLine = null;
         eventCounter = 0;
         StartupMode = StartMode.StorageCorrupted;
+        // Nothing of the new log is deleted, so its first entry is no marker.
+        administration.LastDeleteReason = DeleteReason.NoneDeleted;
+        saveAdministration();
       }
 
       // Only a log ending with ServiceStopped counts as a normal shutdown. An empty or freshly
@@ -217,10 +220,9 @@ namespace PersistentCircular
       {
         AuditLogEntry readEntry;
 
-        if (administration.LastDeleteReason != DeleteReason.NoneDeleted)
+        // An empty log has no entry to give the marker its timestamp, so it gets no marker.
+        if (administration.LastDeleteReason != DeleteReason.NoneDeleted && (readEntry = AuditLogEntry.FromXml(reader)) != null)
         {
-          readEntry = AuditLogEntry.FromXml(reader);
-
           AuditLogEntry transferredEntry;
           if (administration.LastDeleteReason == DeleteReason.Exported)
           {
@@ -313,8 +315,8 @@ namespace PersistentCircular
         lock (administration)
         {
           // This runs before the rename, so a crash here leaves only the trim file with deleted 1.
-          // The constructor then resets deleted to 0.
-          administration.NumberOfExportedEventsOnFile -= (administration.NumberOfDeletedEventsOnFile - keepNEvents);
+          // The constructor then resets deleted to 0. Clearing leaves nothing exported.
+          administration.NumberOfExportedEventsOnFile = clearAll ? 0 : administration.NumberOfExportedEventsOnFile - (administration.NumberOfDeletedEventsOnFile - keepNEvents);
           administration.NumberOfDeletedEventsOnFile = keepNEvents;
           saveAdministration();
         }

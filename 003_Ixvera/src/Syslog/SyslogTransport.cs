@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Net;
 using Ixvera.Proglibs.Dus;
 using Ixvera.Ctlrsvc.Audit;
@@ -74,8 +75,9 @@ namespace Syslog
             }
             // PRI is facility times 8 plus level, e.g. Lpr 6 with Critical 2 gives 50.
             int pri = ((int)Facility.Lpr) * 8 + ((int)level);
-            // The header time is the local send time without a year, not the entry's TimeStamp.
-            string message = $"<{pri}>{DateTime.Now.ToString("MMM dd HH:mm:ss")} {Dns.GetHostName()} {entry.ToCEF()}";
+            // The header time is the local send time without a year, not the entry's TimeStamp,
+            // with English month names whatever the culture.
+            string message = $"<{pri}>{DateTime.Now.ToString("MMM dd HH:mm:ss", CultureInfo.InvariantCulture)} {Dns.GetHostName()} {entry.ToCEF()}";
             return System.Text.Encoding.UTF8.GetBytes(message);
         }
         public abstract bool Send(IPAddress serverAddress, int port, AuditLogEntry entry, Sandboxed.NetworkAccess netAccess);

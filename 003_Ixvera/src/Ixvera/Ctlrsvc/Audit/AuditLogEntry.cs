@@ -368,9 +368,9 @@ namespace Ixvera.Ctlrsvc.Audit
 
         private static string EscapeCEFExtensionValue( string extensionValue, int maxLength = 1023 )
         {
-            // Only "\r\n" pairs become "\n"; a lone '\r' or '\n' passes through unchanged.
+            // A "\r\n" pair becomes "\n", and a lone '\r' or '\n' becomes "\r" or "\n".
             string r = extensionValue.Replace( "\\", "\\\\" ).Replace( "=", "\\=" ).Replace( "\0", "[0x00]" )
-                .Replace( "\r\n", "\\n" );
+                .Replace( "\r\n", "\\n" ).Replace( "\n", "\\n" ).Replace( "\r", "\\r" );
             if ( r.Length <= maxLength )
                 return r;
             else

@@ -119,6 +119,8 @@ namespace Ixvera.Ctlrsvc.Audit
     /// <param name="items">Settings to set.</param>
     public void SetSetting(List<SettingItem> items)
     {
+      // Held while mPending is edited, so an apply pass never copies a value it has not compared.
+      lock (updateLock)
       foreach (var item in items)
       {
         Dus.Trace2(string.Format("Set setting: [{0}] = [{1}]", item.Key, item.Value));
