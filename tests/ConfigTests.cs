@@ -218,6 +218,15 @@ public class ConfigTests
         Assert.Equal(Result.Success, table.Read(path));
         Assert.Equal(new object[] { "1", "a@example.com", "Ann" }, table.Rows[0].ItemArray);
         Assert.Equal(new object[] { "2", "b@example.com", DBNull.Value }, table.Rows[1].ItemArray);
+        Assert.NotEqual(Result.Success, new CsvTable(3).Read(path, 3));
+
+        // A field with separators is written in quotes and read back whole.
+        var written = new CsvTable(3);
+        written.Rows.Add("3", "c@example.com", "Doe, Ann; ops");
+        Assert.Equal(Result.Success, written.Write(path));
+        var back = new CsvTable(3);
+        Assert.Equal(Result.Success, back.Read(path));
+        Assert.Equal(written.Rows[0].ItemArray, back.Rows[0].ItemArray);
 
         File.WriteAllText(path, "3,\"c@example.com\n");
         Assert.Equal(Result.Error_UnterminatedQuote, new CsvTable(3).Read(path));

@@ -82,7 +82,8 @@ namespace Ixvera.Ctlrsvc.AA.Config
 
         /// <summary>
         /// Tears down what Connect() set up for the configuration service. It dereferences
-        /// _mCosSession, so it assumes Connect() got as far as registering with that service.
+        /// _mCosSession and _mAuditServerSession, so it assumes Connect() got as far as
+        /// registering with the audit service.
         /// </summary>
         public void Disconnect()
         {
@@ -90,6 +91,8 @@ namespace Ixvera.Ctlrsvc.AA.Config
             _mCosSession.UnregisterClient();
             _mCosSession = null;
             _mCosServer = null;
+            _mAuditServerSession.Unregister();
+            _mAuditServerSession = null;
         }
 
         public void Terminate()

@@ -5,6 +5,7 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace Ixvera.Ctlrsvc.AA.Config.Connector
 {
@@ -75,16 +76,15 @@ namespace Ixvera.Ctlrsvc.AA.Config.Connector
                         if (!string.IsNullOrEmpty(line) && !string.IsNullOrWhiteSpace(line))
                         {
                             // Both ';' and ',' split fields, so a line may mix them; a separator
-                            // inside quotes still splits the field.
-                            var splitearray = line.Split(FIELDSEPARATORS);
+                            // inside quotes (after an even number of quotes) does not.
+                            var splitearray = Regex.Split(line, "(?<=^(?:[^\"]*\"[^\"]*\")*[^\"]*)[" + new string(FIELDSEPARATORS) + "]");
 
                             // Add missing columns for fields
                             if (splitearray.Length > 0 && Columns.Count == 0 || Columns.Count < splitearray.Length)
                             {
-                                // This adds one column per field on top of any existing ones, so
-                                // columns can exceed the field count; the row is recreated so it
-                                // has the new schema.
-                                for (int i = 0; i < splitearray.Length; i++)
+                                // This adds the columns the fields lack; the row is recreated so
+                                // it has the new schema.
+                                for (int i = Columns.Count; i < splitearray.Length; i++)
                                 {
                                     Columns.Add();
                                     row = NewRow();
@@ -121,9 +121,8 @@ namespace Ixvera.Ctlrsvc.AA.Config.Connector
 
                             if (result == Result.Success)
                             {
-                                // ItemArray has one entry per column, not per parsed field, so
-                                // this compares the column count with minNrOfFields.
-                                if (row.ItemArray.Length < minNrOfFields)
+                                // fieldIndex counts the parsed fields, not the columns.
+                                if (fieldIndex < minNrOfFields)
                                 {
                                     Dus.Trace1($"Less than %d fields on row {minNrOfFields} [{Size + 1}]");
                                     result = Result.Error_UnterminatedQuote;
@@ -175,21 +174,19 @@ namespace Ixvera.Ctlrsvc.AA.Config.Connector
 
                         for (int i = 0; i < fields.Length; i++)
                         {
-                            // With _mMaxParsedFields at zero or below no field is quoted.
-                            if (i < _mMaxParsedFields)
+                            // With _mMaxParsedFields at zero or below any field may be quoted.
+                            if (_mMaxParsedFields <= 0 || i < _mMaxParsedFields)
                             {
                                 // If the field contains any separator-characters they need to be wrapped in quotes
                                 foreach (var c in FIELDSEPARATORS_OR_QUOTE)
                                 {
-                                    // Only the first occurrence of each character is wrapped, so
-                                    // "a,b,c" becomes "a\",\"b,c" after the comma pass.
+                                    // The whole field is wrapped once, so "a,b;c" becomes
+                                    // "\"a,b;c\"".
                                     var indexOfSeparator = fields[i].IndexOf(c);
                                     if (indexOfSeparator > -1)
                                     {
-                                        fields[i] = fields[i].Insert(indexOfSeparator, QUOTE.ToString());
-                                        // Offset 2 places the closing quote after the quote just
-                                        // inserted and the one wrapped character.
-                                        fields[i] = fields[i].Insert(indexOfSeparator + 2, QUOTE.ToString());
+                                        fields[i] = QUOTE + fields[i] + QUOTE;
+                                        break;
                                     }
                                 }
                             }
