@@ -33,6 +33,7 @@ public class AccountingTests
 
     private static readonly Dictionary<string, string> SeedSettings = new Dictionary<string, string>
     {
+        { Rem + "ATTR_ENABLED", "REM_BOOL_ENUM_TRUE" },
         { Rem + "ATTR_ACCOUNTING_BEHAVIOUR", "REM_ACC_BEHAVIOUR_DISABLED" },
         { Rem + "ATTR_ACCOUNTING_VERIFICATION_LEVEL", "REM_BOOL_ENUM_FALSE" },
         { Rem + "ATTR_DEFAULT_ACCOUNT_ID", "" },
@@ -142,6 +143,13 @@ public class AccountingTests
             Assert.Equal(DeleteResult.DELETE_SUCCESS, session.DeleteAccountLogFiles());
             Assert.Single(Directory.GetFiles(folder));
             Assert.Single(File.ReadAllLines(log));
+
+            // Enabled in the settings only after the start, the next record still goes out.
+            Set(Rem + "ATTR_ENABLED", "REM_BOOL_ENUM_FALSE");
+            Restart(true, folder);
+            Set(Rem + "ATTR_ENABLED", "REM_BOOL_ENUM_TRUE");
+            Session().LogAccountJobData(new SubmitterInfo(), Job("E12"));
+            Until(() => Lines(log).Length == 2);
         }
         finally
         {
@@ -297,6 +305,13 @@ public class AccountingTests
         }
         Assert.Equal("Kept", session.GetAccountName("KEEP"));
         Assert.Equal(Result.FILENAME_UNAVAILABLE, session.SetAccountidFile(Path.Combine(NewFolder(), "none.csv")));
+        string locked = IdFile(Header + "4313;L;Locked;\n");
+        using (new FileStream(locked, FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            Result unreadable = Result.OK;
+            new Thread(() => unreadable = session.SetAccountidFile(locked)) { IsBackground = true }.Start();
+            Until(() => unreadable == Result.FILENAME_UNAVAILABLE);
+        }
         Assert.Equal("Kept", session.GetAccountName("KEEP"));
     }
 
@@ -367,6 +382,7 @@ public class AccountingTests
         job.Custom = "one\r\ntwo";
         job.AccountId = new string('a', 45);
         job.DocumentId = "d;1";
+        job.OutputDestination = new string('o', 37) + "\"x";
         job.JobType = JobTypes.BROCHURE;
         job.StartTime = new DeviceTime { Year = 2023, Month = 7, Day = 4, Hours = 9, Minutes = 5, Seconds = 3 };
         job.ReadyTime = new DeviceTime { Year = 2023, Month = 12, Day = 31 };
@@ -380,6 +396,7 @@ public class AccountingTests
         Assert.Equal("\"one\r\ntwo\"", classic["custom"]);
         Assert.Equal(new string('a', 40), classic["accountid"]);
         Assert.Equal("d;1", classic["documentid"]);
+        Assert.Equal("\"" + new string('o', 37) + "\"", classic["outputdestination"]);
         Assert.Equal("AP", classic["jobtype"]);
         Assert.Equal("Done", classic["result"]);
         Assert.Equal(new[] { "2023-07-04", "09:05:03", "2023-12-31", "" }, new[] { classic["startdate"], classic["starttime"], classic["readydate"], classic["readytime"] });
@@ -428,7 +445,7 @@ public class AccountingTests
         var today = System.DateTime.Today;
         var thursday = today.AddDays(3 - ((int)today.DayOfWeek + 6) % 7);
         string daily = Serial() + today.ToString("yyyyMMdd");
-        string weekly = Serial() + today.ToString("yyyy") + "W" + ((thursday.DayOfYear - 1) / 7 + 1).ToString("D2");
+        string weekly = Serial() + thursday.ToString("yyyy") + "W" + ((thursday.DayOfYear - 1) / 7 + 1).ToString("D2");
         string monthly = Serial() + today.ToString("yyyy") + "M" + today.ToString("MM");
         try
         {

@@ -88,6 +88,14 @@ namespace Ixvera.Ctlrsvc.AA.Accounting
         {
             if (AccountingEnabled())
             {
+                // Accounting enabled in the settings after the start has no active file,
+                // separator or timer yet; they are set up at its first record.
+                if (mAccountLogFileActive == null)
+                {
+                    InitAccountingFiles();
+                    InitAccountingTimerThread();
+                }
+
                 // The separator comes from the header of the active file, so records follow the
                 // file's existing separator even if the setting changed.
                 Dus.Assert(!string.IsNullOrEmpty(mSeparator), "mSeparator is not initialized");
@@ -521,7 +529,8 @@ namespace Ixvera.Ctlrsvc.AA.Accounting
                     timeStamp = !mAccountingTestActive ? nowTime.ToString("yyyyMMdd") : nowTime.ToString("yyyyMMdd-HHmmss");
                     break;
                 case RemAccNewFileEnum.REMOTEACCOUNT_NEWFILE_WEEKLY:
-                    timeStamp = nowTime.ToString("yyyy") + GetIso8601WeekOfYear(nowTime).ToString("D2");
+                    // The year is that of the week's Thursday, as ISO 8601 counts weeks at a year's turn.
+                    timeStamp = nowTime.AddDays(3 - ((int)nowTime.DayOfWeek + 6) % 7).ToString("yyyy") + GetIso8601WeekOfYear(nowTime).ToString("D2");
                     // Inserts 'W' before the week number: "202405" becomes "2024W05".
                     timeStamp = timeStamp.ReplaceAt(timeStamp.Length + 1 - mSeperatorIndexFromEnd, 0, mWeekSeperator.ToString());
                     break;

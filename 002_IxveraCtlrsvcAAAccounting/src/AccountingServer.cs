@@ -331,14 +331,23 @@ namespace Ixvera.Ctlrsvc.AA.Accounting
                     {
                         // verify the syntax of the account id file
 
-                        if (AccountIdFileCheckSyntax(accountIdFile))
+                        try
                         {
-                            // add account ids into the database
-                            StoreAccountIds(accountIdFile);
+                            if (AccountIdFileCheckSyntax(accountIdFile))
+                            {
+                                // add account ids into the database
+                                StoreAccountIds(accountIdFile);
+                            }
+                            else
+                            {
+                                result = Result.BAD_SYNTAX_IN_FILE;
+                            }
                         }
-                        else
+                        catch (Exception ex)
                         {
-                            result = Result.BAD_SYNTAX_IN_FILE;
+                            // A file that is there but can't be read, e.g. locked by another program
+                            Dus.Trace2(ex.Message);
+                            result = Result.FILENAME_UNAVAILABLE;
                         }
                     }
                     else

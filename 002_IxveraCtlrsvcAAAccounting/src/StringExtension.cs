@@ -25,7 +25,13 @@ namespace Ixvera.Ctlrsvc.AA.Accounting
             {
                 // Escape by doubling quotes and surround with our own quotes around value, this is CSV standard
                 // 2 quote chars must be reserved since the value will surrounded with 2 quote chars
-                return "\"" + Truncate(value.Replace("\"", "\"\""), maxLength - 2) + "\"";
+                string escaped = Truncate(value.Replace("\"", "\"\""), maxLength - 2);
+                // An odd number of quotes means the cut split the last doubled quote; its half goes.
+                if (escaped.Count(c => c == '"') % 2 != 0)
+                {
+                    escaped = escaped.Remove(escaped.Length - 1);
+                }
+                return "\"" + escaped + "\"";
             }
             else
             {
