@@ -102,13 +102,18 @@
 			Dus.Trace2("Terminate AAServerModule and AAConfigModule");
 			try
 			   {
-				this.mAAModule.Terminate();
-
-				// The using block disposes the configuration module after Terminate, even if
-				// Terminate throws.
-				using (this.mAAConfigModule)
+				try
 				   {
-					this.mAAConfigModule.Terminate();
+					this.mAAModule.Terminate();
+				   }
+				finally
+				   {
+					// The using block disposes the configuration module after Terminate, even if
+					// either Terminate throws.
+					using (this.mAAConfigModule)
+					   {
+						this.mAAConfigModule.Terminate();
+					   }
 				   }
 			   }
 			catch (System.Exception ex)
