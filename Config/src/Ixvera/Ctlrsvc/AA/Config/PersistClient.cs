@@ -240,7 +240,7 @@ namespace Ixvera.Ctlrsvc.AA.Config
                 Access = AccessType.Read_Only,
             };
             bool success = false;
-            var addressResource = mPersistServerSession.CreateResource(151,
+            var addressResource = mPersistServerSession.CreateResource((int)Resources.RES_EMAIL,
                 resourceProperties, out success);
             Dus.Assert(success, string.Format("Could not create resource for EmailRecipient {0}", addr.ToString()));
             var attributeProperties = new AttributeProperties
@@ -322,12 +322,12 @@ namespace Ixvera.Ctlrsvc.AA.Config
                 Access = AccessType.Read_Only
             };
             bool succes = false;
-            var addressList = mPersistServerSession.CreateResource(150,
+            var addressList = mPersistServerSession.CreateResource((int)Resources.RES_LIST_EMAILS,
                 resourceProperties, out succes);
             Dus.Assert(succes, "Cannot create resource Resources.RES_LIST_EMAIL");
             foreach (DataRow row in table.Rows)
             {
-                var emailRes = mPersistServerSession.CreateResource(151,
+                var emailRes = mPersistServerSession.CreateResource((int)Resources.RES_EMAIL,
                 resourceProperties, out succes);
                 Dus.Assert(succes, "Cannot create resource resources.RES_EMAIL");
                 var attributeProperties = new AttributeProperties
@@ -368,7 +368,7 @@ namespace Ixvera.Ctlrsvc.AA.Config
             Dus.Assert(succes, "cannot find resource RES_CTLRSVC_SETTINGS/RES_AA");
             // The new list is fully built before the old one is fetched and replaced, so a failure
             // while building leaves the stored book untouched.
-            var oldList = ctlrsvcSettings.GetChildResource(150);
+            var oldList = ctlrsvcSettings.GetChildResource((int)Resources.RES_LIST_EMAILS);
             ctlrsvcSettings.ReplaceChildResource(oldList, addressList);
             Dus.Trace3("Replaced old email list with new email list");
         }
@@ -593,7 +593,7 @@ namespace Ixvera.Ctlrsvc.AA.Config
                 result.DistinguishedName = res.GetStringAttribute((int)ATTR_DN);
             }
             result.Privileges = new List<Privilege>();
-            res.GetChildResource(8)
+            res.GetChildResource((int)Resources.RES_LIST_PRIVILEGES)
                 .GetAllChildResources()
                 .ForEach(privilegeRes =>
                 {
@@ -649,7 +649,7 @@ namespace Ixvera.Ctlrsvc.AA.Config
             Dus.Trace3("groupToAdd.Id.Value = " + groupToAdd.Id.Value);
 
             bool success;
-            var destination = mPersistServerSession.CreateResource(7, GetDefaultResourceProperties(), out success);
+            var destination = mPersistServerSession.CreateResource((int)Resources.RES_USER_GROUP, GetDefaultResourceProperties(), out success);
             Dus.Assert(success);
             WriteGroupAttributes(destination, groupToAdd);
             success = mGroupList.AddChildResource(destination);
@@ -711,16 +711,16 @@ namespace Ixvera.Ctlrsvc.AA.Config
             // On update, the existing privilege list is emptied and refilled rather than replaced,
             // so the resource keeps its identity. Privileges dropped from the group therefore
             // disappear.
-            if (destination.HasChildResource(8))
+            if (destination.HasChildResource((int)Resources.RES_LIST_PRIVILEGES))
             {
-                privilegeList = destination.GetChildResource(8);
+                privilegeList = destination.GetChildResource((int)Resources.RES_LIST_PRIVILEGES);
                 privilegeList.RemoveAllChildResources();
                 Dus.Trace3("Reused privilegeList");
             }
             else
             {
                 bool success;
-                privilegeList = destination.CreateChildResource(8,
+                privilegeList = destination.CreateChildResource((int)Resources.RES_LIST_PRIVILEGES,
                      GetDefaultResourceProperties(), out success);
                 Dus.Assert(success);
                 Dus.Trace3("Created privilegeList");
@@ -729,7 +729,7 @@ namespace Ixvera.Ctlrsvc.AA.Config
             {
                 Dus.Trace3("Adding privilege " + p.ToString());
                 bool success;
-                var privilege = privilegeList.CreateChildResource(9, GetDefaultResourceProperties(),
+                var privilege = privilegeList.CreateChildResource((int)Resources.RES_PRIVILEGE, GetDefaultResourceProperties(),
                     out success);
                 Dus.Assert(success);
                 WriteAttribute(privilege, ATTR_PRIVILEGE_ID,
@@ -979,7 +979,7 @@ namespace Ixvera.Ctlrsvc.AA.Config
             user.Id = GetNextFreeUserId();
 
             bool success;
-            var destination = mPersistServerSession.CreateResource(201, GetDefaultResourceProperties(),
+            var destination = mPersistServerSession.CreateResource((int)Resources.RES_USER_ACCOUNT, GetDefaultResourceProperties(),
                 out success);
             Dus.Assert(success);
             WriteUserAttributes(destination, user, true);
@@ -1041,8 +1041,8 @@ namespace Ixvera.Ctlrsvc.AA.Config
             }
 
             // A user's group memberships live in this child list. It is created once here, and
-            // later reads of GetChildResource(10) rely on it being present.
-            if (!destination.HasChildResource(10))
+            // later reads of GetChildResource(RES_LIST_MEMBER_OF) rely on it being present.
+            if (!destination.HasChildResource((int)Resources.RES_LIST_MEMBER_OF))
             {
                 var resProps = new ResourceProperties
                 {
@@ -1052,7 +1052,7 @@ namespace Ixvera.Ctlrsvc.AA.Config
                     Access = AccessType.Full_Access
                 };
                 bool success;
-                destination.CreateChildResource(10,
+                destination.CreateChildResource((int)Resources.RES_LIST_MEMBER_OF,
                                                 resProps,
                                                 out success);
                 Dus.Assert(success);
@@ -1180,7 +1180,7 @@ namespace Ixvera.Ctlrsvc.AA.Config
 
             if (success)
             {
-                target.GetChildResource(10).GetAllChildResources()
+                target.GetChildResource((int)Resources.RES_LIST_MEMBER_OF).GetAllChildResources()
                     .ForEach(r => groupIds.Add(r.GetIntAttribute((int)ATTR_LGID)));
             }
 
@@ -1201,7 +1201,7 @@ namespace Ixvera.Ctlrsvc.AA.Config
                 return EditGroupMembershipResult.USER_DOES_NOT_EXIST;
             }
 
-            IResource memberOfList = target.GetChildResource(10);
+            IResource memberOfList = target.GetChildResource((int)Resources.RES_LIST_MEMBER_OF);
             // The list is cleared first, so that the result holds only the groups passed in. An
             // empty memberOfGroups removes the user from all groups.
             memberOfList.RemoveAllChildResources();
@@ -1220,7 +1220,7 @@ namespace Ixvera.Ctlrsvc.AA.Config
             if (!success)
             {
                 bool resSuccess;
-                var destination = memberOfList.CreateChildResource(11,
+                var destination = memberOfList.CreateChildResource((int)Resources.RES_MEMBER_OF,
                     GetDefaultResourceProperties(), out resSuccess);
                 Dus.Assert(resSuccess);
                 WriteAttribute(destination, ATTR_LGID, groupId);
@@ -1265,7 +1265,7 @@ namespace Ixvera.Ctlrsvc.AA.Config
             mUserList
                 .GetAllChildResources()
                 .FindAll(userRes => usersInGroup.Contains(userRes.GetIntAttribute((int)ATTR_RUID)))
-                .ConvertAll(userRes => userRes.GetChildResource(10))
+                .ConvertAll(userRes => userRes.GetChildResource((int)Resources.RES_LIST_MEMBER_OF))
                 .ForEach(memberOfList => WriteGroupMembership(memberOfList, groupId));
 
             // Every user outside usersInGroup is collected here, not just the current members.
@@ -1278,7 +1278,7 @@ namespace Ixvera.Ctlrsvc.AA.Config
                 usersRemovedFromGroupRes.ConvertAll(userRes => userRes.GetIntAttribute((int)ATTR_RUID));
 
             usersRemovedFromGroupRes
-                .ConvertAll(userRes => userRes.GetChildResource(10))
+                .ConvertAll(userRes => userRes.GetChildResource((int)Resources.RES_LIST_MEMBER_OF))
                 .ForEach(memberOfList => memberOfList.RemoveChildResourceByAttributeValue(
                     (int)ATTR_LGID, groupId.ToString()));
 
@@ -1298,7 +1298,7 @@ namespace Ixvera.Ctlrsvc.AA.Config
             var groupMemberships = userIds
                 .Where(id => UserExists(id))
                 .Select(id => mUserList.GetChildResourceByAttributeValue((int)ATTR_RUID, id.ToString(), out success))
-                .Select(userRes => userRes.GetChildResource(10));
+                .Select(userRes => userRes.GetChildResource((int)Resources.RES_LIST_MEMBER_OF));
 
             Dus.Assert(success);
 
@@ -1322,7 +1322,7 @@ namespace Ixvera.Ctlrsvc.AA.Config
             var privilegeLists = groupIds
                 .Where(id => GroupExists(id))
                 .Select(id => mGroupList.GetChildResourceByAttributeValue((int)ATTR_LGID, id.ToString(), out success))
-                .Select(groupRes => groupRes.GetChildResource(8));
+                .Select(groupRes => groupRes.GetChildResource((int)Resources.RES_LIST_PRIVILEGES));
 
             Dus.Assert(success);
 
@@ -1365,7 +1365,7 @@ namespace Ixvera.Ctlrsvc.AA.Config
             return privilegeLists.Where(r => r.GetIntAttribute((int)ATTR_GROUP_TYPE) == 
                 (int)RemGroupNameEnum.userdef_domain)
                 .Where(r => fullyQualifiedDomainName.Equals(r.GetStringAttribute((int)ATTR_FQDN)))
-                .Select(groupRes => groupRes.GetChildResource(8))
+                .Select(groupRes => groupRes.GetChildResource((int)Resources.RES_LIST_PRIVILEGES))
                 .Select(privListRes => privListRes.GetAllChildResources())
                 .SelectMany(res => res)
                 .Select(privRes => (RemPrivilegeIdEnum)privRes.GetIntAttribute((int)ATTR_PRIVILEGE_ID))
@@ -1741,7 +1741,7 @@ namespace Ixvera.Ctlrsvc.AA.Config
             {
                 bool success;
                 IResource domainResource;
-                domainResource = mPersistServerSession.CreateResource(13, new ResourceProperties(), out success);
+                domainResource = mPersistServerSession.CreateResource((int)Resources.RES_DOMAIN, new ResourceProperties(), out success);
                 Dus.Assert(success, "Failed to create RES_DOMAIN with id " + id);
                 AddDomainChildResource(domainResource, ATTR_DOMAIN_KEY, id.ToString());
                 AddDomainChildResource(domainResource, ATTR_LOCAL_DOMAINNAME, domain.DomainName);
@@ -1874,7 +1874,7 @@ namespace Ixvera.Ctlrsvc.AA.Config
         {
             bool success;
             IResource hotfolder;
-            hotfolder = mPersistServerSession.CreateResource(203, new ResourceProperties(), out success);
+            hotfolder = mPersistServerSession.CreateResource((int)Resources.RES_HOTFOLDER, new ResourceProperties(), out success);
             Dus.Assert(success, "Could not create hotfolder resource");
             WriteAttribute(hotfolder, ATTR_FOLDER_ID, folderId);
             WriteAttribute(hotfolder, ATTR_HOTFOLDER_NAME, hotfolderName);
