@@ -142,11 +142,11 @@ namespace Ixvera.Ctlrsvc.AA.Config
             }
             var resourceValue = res.GetStringAttribute((int)attrId).ToUpper();
             // Only the whitespace characters that occur in the filter are trimmed from each word.
-            var punctuationInFilter = filter.Where(c => Char.IsWhiteSpace(c)).Distinct().ToArray();
+            var whitespaceInFilter = filter.Where(c => Char.IsWhiteSpace(c)).Distinct().ToArray();
             // Split() with no arguments splits on whitespace and keeps empty entries, such as
             // those from ", ". An empty word is contained in every string, so it never causes a
             // mismatch.
-            var filterWords = filter.Replace(",", " ").ToUpper().Split().Select(x => x.Trim(punctuationInFilter)).ToList();
+            var filterWords = filter.Replace(",", " ").ToUpper().Split().Select(x => x.Trim(whitespaceInFilter)).ToList();
             var matchesFilter = filterWords.TrueForAll(resourceValue.Contains);
             Dus.Trace3(string.Format("RES_EMAIL with {2} value {0} {1} match filter", resourceValue,
                 matchesFilter ? "does" : "does not", attrId.ToString()));
