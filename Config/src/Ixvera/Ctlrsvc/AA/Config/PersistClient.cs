@@ -363,13 +363,13 @@ namespace Ixvera.Ctlrsvc.AA.Config
                 }
                 addressList.AddChildResource(emailRes);
             }
-            var ctlrsvcSettings = mPersistServerSession.GetResourceByPath(
+            var aaSettings = mPersistServerSession.GetResourceByPath(
                 "RES_CTLRSVC_SETTINGS/RES_AA", out succes);
             Dus.Assert(succes, "cannot find resource RES_CTLRSVC_SETTINGS/RES_AA");
             // The new list is fully built before the old one is fetched and replaced, so a failure
             // while building leaves the stored book untouched.
-            var oldList = ctlrsvcSettings.GetChildResource((int)Resources.RES_LIST_EMAILS);
-            ctlrsvcSettings.ReplaceChildResource(oldList, addressList);
+            var oldList = aaSettings.GetChildResource((int)Resources.RES_LIST_EMAILS);
+            aaSettings.ReplaceChildResource(oldList, addressList);
             Dus.Trace3("Replaced old email list with new email list");
         }
 
