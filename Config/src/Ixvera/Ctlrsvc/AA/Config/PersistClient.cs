@@ -1346,7 +1346,7 @@ namespace Ixvera.Ctlrsvc.AA.Config
             // DNs with no stored group are filtered out first, so the Select below only sees DNs
             // that resolve. Each DN therefore causes two lookups, and the sequence is enumerated
             // again by Count below.
-            var privilegeLists = groupDistinguishedNames.Where(dn =>
+            var matchingGroups = groupDistinguishedNames.Where(dn =>
                 {
                     bool success = true;
                     mGroupList.GetChildResourceByAttributeValue((int)ATTR_DN, dn, out success); 
@@ -1359,10 +1359,10 @@ namespace Ixvera.Ctlrsvc.AA.Config
                     Dus.Assert(success); 
                     return result;
                 });
-                    Dus.Trace3("Retrieved " + privilegeLists.Count() + " groups with the right name.");
+                    Dus.Trace3("Retrieved " + matchingGroups.Count() + " groups with the right name.");
             // Filtering on type and FQDN happens after the DN match, because a DN may also be
             // stored on groups of another domain.
-            return privilegeLists.Where(r => r.GetIntAttribute((int)ATTR_GROUP_TYPE) == 
+            return matchingGroups.Where(r => r.GetIntAttribute((int)ATTR_GROUP_TYPE) == 
                 (int)RemGroupNameEnum.userdef_domain)
                 .Where(r => fullyQualifiedDomainName.Equals(r.GetStringAttribute((int)ATTR_FQDN)))
                 .Select(groupRes => groupRes.GetChildResource((int)Resources.RES_LIST_PRIVILEGES))
