@@ -839,29 +839,29 @@ namespace Ixvera.Ctlrsvc.AA.Config
         /// Overwrites an existing group in place. The group must exist, and no other group may
         /// share its type and custom name. A name equal to the group's own current name is allowed.
         /// </summary>
-        public EditGroupResult UpdateGroup(Group g)
+        public EditGroupResult UpdateGroup(Group groupToUpdate)
         {
-            Dus.Assert(g.HasId, "When updating a group an ID must be provided." +
+            Dus.Assert(groupToUpdate.HasId, "When updating a group an ID must be provided." +
                 " Use CreateGroup to create a new one.");
 
             // check if group to update exists
             bool success;
             var destination = mGroupList.GetChildResourceByAttributeValue((int)ATTR_LGID,
-                g.Id.ToString(), out success);
+                groupToUpdate.Id.ToString(), out success);
             if (!success)
             {
                 return EditGroupResult.GROUP_DOES_NOT_EXIST;
             }
 
             // check for other group with new name
-            if (mGroupList.GetAllChildResources().Where(r => r.GetIntAttribute((int)ATTR_LGID) != g.Id)
-                .Where(r => GroupNameEquals(r, g))
+            if (mGroupList.GetAllChildResources().Where(r => r.GetIntAttribute((int)ATTR_LGID) != groupToUpdate.Id)
+                .Where(r => GroupNameEquals(r, groupToUpdate))
                 .Count() != 0)
             {
                 return EditGroupResult.DUPLICATE_GROUP_NAME;
             }
 
-            WriteGroupAttributes(destination, g);
+            WriteGroupAttributes(destination, groupToUpdate);
 
             return EditGroupResult.OK;
         }
