@@ -77,21 +77,21 @@ namespace Ixvera.Ctlrsvc.AA.Config.Connector
                         {
                             // Both ';' and ',' split fields, so a line may mix them; a separator
                             // inside quotes (after an even number of quotes) does not.
-                            var splitearray = Regex.Split(line, "(?<=^(?:[^\"]*\"[^\"]*\")*[^\"]*)[" + new string(FIELDSEPARATORS) + "]");
+                            var fields = Regex.Split(line, "(?<=^(?:[^\"]*\"[^\"]*\")*[^\"]*)[" + new string(FIELDSEPARATORS) + "]");
 
                             // Add missing columns for fields
-                            if (splitearray.Length > 0 && Columns.Count == 0 || Columns.Count < splitearray.Length)
+                            if (fields.Length > 0 && Columns.Count == 0 || Columns.Count < fields.Length)
                             {
                                 // This adds the columns the fields lack; the row is recreated so
                                 // it has the new schema.
-                                for (int i = Columns.Count; i < splitearray.Length; i++)
+                                for (int i = Columns.Count; i < fields.Length; i++)
                                 {
                                     Columns.Add();
                                     row = NewRow();
                                 }
                             }
 
-                            foreach (var @field in splitearray)
+                            foreach (var @field in fields)
                             {
                                 //Check if this field contains a quote "
                                 if (@field.IndexOf(QUOTE) > -1)
