@@ -144,8 +144,8 @@ namespace Ixvera.Ctlrsvc.AA.Config
             {
                 // First() throws InvalidOperationException when no pair holds myValue, which is
                 // the exception caught below.
-                var joinResult = PrivilegeTranslator.First(x => x.Value == myValue);
-                return joinResult.Key;
+                var pair = PrivilegeTranslator.First(x => x.Value == myValue);
+                return pair.Key;
             }
             catch(System.InvalidOperationException exc)
             {
