@@ -1743,66 +1743,66 @@ namespace Ixvera.Ctlrsvc.AA.Config
                 IResource domainResource;
                 domainResource = mPersistServerSession.CreateResource((int)Resources.RES_DOMAIN, new ResourceProperties(), out success);
                 Dus.Assert(success, "Failed to create RES_DOMAIN with id " + id);
-                AddDomainChildResource(domainResource, ATTR_DOMAIN_KEY, id.ToString());
-                AddDomainChildResource(domainResource, ATTR_LOCAL_DOMAINNAME, domain.DomainName);
-                AddDomainChildResource(domainResource, ATTR_COMMENT, domain.Description);
-                AddDomainChildResource(domainResource, ATTR_FULL_DOMAINNAME, domain.FullyQualifiedDomainName);
+                AddDomainAttribute(domainResource, ATTR_DOMAIN_KEY, id.ToString());
+                AddDomainAttribute(domainResource, ATTR_LOCAL_DOMAINNAME, domain.DomainName);
+                AddDomainAttribute(domainResource, ATTR_COMMENT, domain.Description);
+                AddDomainAttribute(domainResource, ATTR_FULL_DOMAINNAME, domain.FullyQualifiedDomainName);
                 if (domain.HasUserNameSuffix)
                 {
-                    AddDomainChildResource(domainResource, ATTR_UPN_SUFFIX, domain.UserNameSuffix);
+                    AddDomainAttribute(domainResource, ATTR_UPN_SUFFIX, domain.UserNameSuffix);
                 }
                 if (domain.HasHostName)
                 {
-                    AddDomainChildResource(domainResource, ATTR_SERVERNAME, domain.HostName);
+                    AddDomainAttribute(domainResource, ATTR_SERVERNAME, domain.HostName);
                     Dus.Assert(domain.HasPort, "When hostname is present port must be present also");
-                    AddDomainChildResource(domainResource, ATTR_PORT, domain.Port.ToString());
+                    AddDomainAttribute(domainResource, ATTR_PORT, domain.Port.ToString());
                     Dus.Assert(domain.HasIsHostChosenFromDetectedList, "When hostname is present IsHostChosenFromDetectedList must be present also");
                     // This resolves to the bool overload, which stores 1 or 0.
-                    AddDomainChildResource(domainResource, ATTR_SERVER_IS_SELECTED, domain.IsHostChosenFromDetectedList.Value);
+                    AddDomainAttribute(domainResource, ATTR_SERVER_IS_SELECTED, domain.IsHostChosenFromDetectedList.Value);
                 }
-                AddDomainChildResource(domainResource, ATTR_AUTHENTICATION_TYPE,
+                AddDomainAttribute(domainResource, ATTR_AUTHENTICATION_TYPE,
                     Convert2RemDomainAuthenticationStrategy(domain.AuthenticationStrategy));
                 if (domain.HasLoginUserName)
                 {
-                    AddDomainChildResource(domainResource, ATTR_LOGIN_USERNAME, domain.LoginUserName);
+                    AddDomainAttribute(domainResource, ATTR_LOGIN_USERNAME, domain.LoginUserName);
                     Dus.Assert(domain.HasLoginPassword, "When username is present password must be present also");
                     // The login password is stored with the secret property set, and
                     // GetDomainsFromRem reads it back through the secret getter.
-                    AddDomainChildResource(domainResource, ATTR_PASSWORD, domain.LoginPassword, secret:true);
+                    AddDomainAttribute(domainResource, ATTR_PASSWORD, domain.LoginPassword, secret:true);
                 }
                 if (domain.HasSearchBase)
                 {
-                    AddDomainChildResource(domainResource, ATTR_BASE_DN, domain.SearchBase);
+                    AddDomainAttribute(domainResource, ATTR_BASE_DN, domain.SearchBase);
                 }
                 
-                AddDomainChildResource(domainResource, ATTR_ENABLE_OL, domain.EnableForOperatorLogin);
-                AddDomainChildResource(domainResource, ATTR_OL_SEARCH, domain.OperatorLoginSearchFilter);
-                AddDomainChildResource(domainResource, ATTR_DISPLAYNAME, domain.DisplayNameAttribute);
-                AddDomainChildResource(domainResource, ATTR_MEMBEROF, domain.MemberOfAttribute);
-                AddDomainChildResource(domainResource, ATTR_GROUP_SEARCH, domain.GroupsSearchFilter);
-                AddDomainChildResource(domainResource, ATTR_LDAP_GROUPNAME, domain.GroupNameAttribute);
-                AddDomainChildResource(domainResource, ATTR_DESCRIPTION, domain.GroupDescriptionAttribute);
-                AddDomainChildResource(domainResource, ATTR_OBJECT_DN, domain.GroupDistinguishedNameAttribute);
-                AddDomainChildResource(domainResource, ATTR_ENABLE_STE, domain.EnableForScanToEmail);
-                AddDomainChildResource(domainResource, ATTR_SCAN_ENABLED, domain.EmailAddressAttribute);
-                AddDomainChildResource(domainResource, ATTR_STE_SEARCH, domain.ScanToEmailSearchFilter);
-                AddDomainChildResource(domainResource, ATTR_MAX_ENTRIES, domain.MaxNofEntries.ToString());
-                AddDomainChildResource(domainResource, ATTR_SEARCH_TIMEOUT, domain.Timeout.ToString());
-                AddDomainChildResource(domainResource, ATTR_NFCCARD_SEARCH, domain.NfcCardIdSearchFilter);
+                AddDomainAttribute(domainResource, ATTR_ENABLE_OL, domain.EnableForOperatorLogin);
+                AddDomainAttribute(domainResource, ATTR_OL_SEARCH, domain.OperatorLoginSearchFilter);
+                AddDomainAttribute(domainResource, ATTR_DISPLAYNAME, domain.DisplayNameAttribute);
+                AddDomainAttribute(domainResource, ATTR_MEMBEROF, domain.MemberOfAttribute);
+                AddDomainAttribute(domainResource, ATTR_GROUP_SEARCH, domain.GroupsSearchFilter);
+                AddDomainAttribute(domainResource, ATTR_LDAP_GROUPNAME, domain.GroupNameAttribute);
+                AddDomainAttribute(domainResource, ATTR_DESCRIPTION, domain.GroupDescriptionAttribute);
+                AddDomainAttribute(domainResource, ATTR_OBJECT_DN, domain.GroupDistinguishedNameAttribute);
+                AddDomainAttribute(domainResource, ATTR_ENABLE_STE, domain.EnableForScanToEmail);
+                AddDomainAttribute(domainResource, ATTR_SCAN_ENABLED, domain.EmailAddressAttribute);
+                AddDomainAttribute(domainResource, ATTR_STE_SEARCH, domain.ScanToEmailSearchFilter);
+                AddDomainAttribute(domainResource, ATTR_MAX_ENTRIES, domain.MaxNofEntries.ToString());
+                AddDomainAttribute(domainResource, ATTR_SEARCH_TIMEOUT, domain.Timeout.ToString());
+                AddDomainAttribute(domainResource, ATTR_NFCCARD_SEARCH, domain.NfcCardIdSearchFilter);
                 return domainResource;
             }
         }
 
-        private void AddDomainChildResource(IResource domainResource, Attributes attributeId, RemDomainAuthenticationStrategyEnum value)
+        private void AddDomainAttribute(IResource domainResource, Attributes attributeId, RemDomainAuthenticationStrategyEnum value)
         {
-            AddDomainChildResource(domainResource, attributeId, Convert.ToString((int)value));
+            AddDomainAttribute(domainResource, attributeId, Convert.ToString((int)value));
         }
 
         /// <summary>
         /// Every domain attribute is created as read-only, with backup enabled. Secret values are
         /// masked as *** in the failure message.
         /// </summary>
-        private void AddDomainChildResource(IResource domainResource, Attributes attributeId, string value, bool secret = false)
+        private void AddDomainAttribute(IResource domainResource, Attributes attributeId, string value, bool secret = false)
         {
             var attributeValue = new AttributeItem();
             attributeValue.Id = (int)attributeId;
@@ -1815,9 +1815,9 @@ namespace Ixvera.Ctlrsvc.AA.Config
             Dus.Assert(domainResource.CreateAttribute(attributeValue), "Error creating child attribute with id "+attributeId+" and value "+(secret ? "***" : value));
         }
 
-        private void AddDomainChildResource(IResource domainResource, Attributes attributeId, bool value)
+        private void AddDomainAttribute(IResource domainResource, Attributes attributeId, bool value)
         {
-            AddDomainChildResource(domainResource, attributeId, Convert.ToString(value ? 1 : 0));
+            AddDomainAttribute(domainResource, attributeId, Convert.ToString(value ? 1 : 0));
         }
 
         public bool GetSmbFilesharingEnabled()
