@@ -7,13 +7,13 @@ namespace Ixvera.Ctlrsvc.AA.Accounting
     {
         public AccountIdAttributes()
         {
-            Dummy = string.Empty;
+            RecordType = string.Empty;
             AccountId = string.Empty;
             AccountName = string.Empty;
             Comment = string.Empty;
         }
 
-        public string Dummy { get; set; }
+        public string RecordType { get; set; }
         public string AccountId { get; set; }
         public string AccountName { get; set; }
         public string Comment { get; set; }

@@ -560,10 +560,10 @@ namespace Ixvera.Ctlrsvc.AA.Accounting
 
                         // Each data record must start with type "4313", the same value
                         // GetAccountidFile writes.
-                        if (accountIdAttributes.Dummy.CompareTo("4313") != 0)
+                        if (accountIdAttributes.RecordType.CompareTo("4313") != 0)
                         {
                             isSyntaxCorrect = false;
-                            Dus.Trace2($"Validating account id file failed! readline failed: attribute '{accountIdAttributes.Dummy}' should have been 4313.");
+                            Dus.Trace2($"Validating account id file failed! readline failed: attribute '{accountIdAttributes.RecordType}' should have been 4313.");
                         }
 
                         // Account IDs must be 1 to 40 characters; duplicates are detected with an
@@ -698,7 +698,7 @@ namespace Ixvera.Ctlrsvc.AA.Accounting
             int idx = 0;
             if (idx < token.Length)
             {
-                accountIdAttributes.Dummy = token[idx];
+                accountIdAttributes.RecordType = token[idx];
                 idx++;
             }
 
