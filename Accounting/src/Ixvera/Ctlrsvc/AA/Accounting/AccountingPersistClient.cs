@@ -243,18 +243,18 @@ namespace Ixvera.Ctlrsvc.AA.Accounting
             return mAccountingSettings.GetIntAttribute((int)Ixvera.ctlrsvc.Persist.Types.Attributes.ATTR_ACCOUNTING_VERIFICATION_LEVEL) == (int)RemBoolEnum.REM_BOOL_ENUM_TRUE;
         }
 
-        internal void SetDefaultAccountId(string name)
+        internal void SetDefaultAccountId(string accountId)
         {
-            mAccountingSettings.SetStringAttribute((int)Ixvera.ctlrsvc.Persist.Types.Attributes.ATTR_DEFAULT_ACCOUNT_ID, name);
+            mAccountingSettings.SetStringAttribute((int)Ixvera.ctlrsvc.Persist.Types.Attributes.ATTR_DEFAULT_ACCOUNT_ID, accountId);
         }
 
         internal string GetDefaultAccountId()
         {
-            string name = mAccountingSettings.GetStringAttribute((int)Ixvera.ctlrsvc.Persist.Types.Attributes.ATTR_DEFAULT_ACCOUNT_ID);
+            string accountId = mAccountingSettings.GetStringAttribute((int)Ixvera.ctlrsvc.Persist.Types.Attributes.ATTR_DEFAULT_ACCOUNT_ID);
             // An empty or null default ID means none is configured; the value is returned
             // unchanged.
-            Dus.Trace2($"Default account id = {(string.IsNullOrEmpty(name) ? "Not specified" : name)}");
-            return name;
+            Dus.Trace2($"Default account id = {(string.IsNullOrEmpty(accountId) ? "Not specified" : accountId)}");
+            return accountId;
         }
 
         internal bool IsAccountIdPresent(string accountId)
