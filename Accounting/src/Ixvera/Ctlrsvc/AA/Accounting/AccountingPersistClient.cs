@@ -277,23 +277,23 @@ namespace Ixvera.Ctlrsvc.AA.Accounting
         {
             IResource listRes = mAccountingSettings.GetChildResource((int)Ixvera.ctlrsvc.Persist.Types.Resources.RES_LIST_ACCOUNT_IDS);
 
-            string account = string.Empty;
+            string accountName = string.Empty;
             bool found;
             IResource idRes = listRes.GetChildResourceByAttributeValue((int)Ixvera.ctlrsvc.Persist.Types.Attributes.ATTR_ACCOUNT_ID, accountId, out found);
             if (found)
             {
-                account = idRes.GetStringAttribute((int)Ixvera.ctlrsvc.Persist.Types.Attributes.ATTR_ACCOUNT_NAME);
+                accountName = idRes.GetStringAttribute((int)Ixvera.ctlrsvc.Persist.Types.Attributes.ATTR_ACCOUNT_NAME);
             }
             // "99997" always maps to itself, even when a persisted entry with that ID carries a
             // different name; the override runs after the lookup so it wins.
             if (accountId.Equals("99997"))
             {
-                account = "99997";
+                accountName = "99997";
             }
 
-            Dus.Trace2(!string.IsNullOrEmpty(account) ? $"Account name for accountId {accountId} =  {account}" :
+            Dus.Trace2(!string.IsNullOrEmpty(accountName) ? $"Account name for accountId {accountId} =  {accountName}" :
                                                     $"Account name for accountId {accountId} NOT FOUND");
-            return account;
+            return accountName;
         }
 
         internal void ClearListAccountIds()
