@@ -452,16 +452,16 @@ namespace Ixvera.Ctlrsvc.AA.Accounting
         private SettingItem GetSetting(string key)
         {
             Dus.Trace2($"Calling get setting for {key}!");
-            bool res;
+            bool found;
             // The raw stored text is returned without type conversion, so booleans arrive as REM
             // bool enum names and are converted by the caller.
-            string retVal = mPersistServerSession.GetStringAttributeByPathUnconverted(key, out res);
-            if (res)
+            string value = mPersistServerSession.GetStringAttributeByPathUnconverted(key, out found);
+            if (found)
             {
                 SettingItem item = new SettingItem() { Key = key };
                 try
                 {
-                    item.Value = retVal;
+                    item.Value = value;
                     Dus.Trace2($"Value for get setting {key}: {item.Value}!");
                     return item;
                 }
