@@ -46,14 +46,14 @@ namespace Ixvera.Ctlrsvc.Audit
       mPersistServerSession = persist.RegisterClient("AuditServer");
       IResource root = mPersistServerSession.GetRoot();
 
-      IResource general = root.GetChildResource(160);
-      HostName = general.GetStringAttribute(215);   // Needs to be before change of host name
+      IResource general = root.GetChildResource((int)Resources.RES_GENERAL);
+      HostName = general.GetStringAttribute((int)Attributes.ATTR_HOSTNAME);   // Needs to be before change of host name
 
       bool exists;
       IResource systemConfig = root.GetChildResourceByPath("RES_CTLRSVC_SETTINGS/RES_SYSTEMCONFIG", out exists);
       if (exists)
       {
-        SerialNumber = systemConfig.GetStringAttribute(127);
+        SerialNumber = systemConfig.GetStringAttribute((int)Attributes.ATTR_SERIAL_NUMBER);
       }
 
       mExportConfig = root.GetChildResourceByPath("RES_CTLRSVC_SETTINGS/RES_AUDIT/RES_OUTPUT_CHANNEL", out exists);
@@ -160,10 +160,10 @@ namespace Ixvera.Ctlrsvc.Audit
     #region private methods
     private void LoadConfiguration()
     {
-      mCurrent.LiveExportEnabled = mExportConfig.GetBooleanAttribute(92);
-      mCurrent.LiveExportHostName = mExportConfig.GetStringAttribute(302);
-      mCurrent.LiveExportPort = mExportConfig.GetIntAttribute(231);
-      var protocol = (RemChannelEnum)mExportConfig.GetIntAttribute(291);
+      mCurrent.LiveExportEnabled = mExportConfig.GetBooleanAttribute((int)Attributes.ATTR_ATTR_ENABLED);
+      mCurrent.LiveExportHostName = mExportConfig.GetStringAttribute((int)Attributes.ATTR_SERVERNAME);
+      mCurrent.LiveExportPort = mExportConfig.GetIntAttribute((int)Attributes.ATTR_PORT);
+      var protocol = (RemChannelEnum)mExportConfig.GetIntAttribute((int)Attributes.ATTR_PROTOCOL);
       // Any stored protocol other than UDP is read as TCP.
       mCurrent.LiveExportProtocol = (protocol == RemChannelEnum.RES_PROT_SYSLOG_UDP) ? LiveExport.ProtocolType.SyslogUDP : LiveExport.ProtocolType.SyslogTCP;
 
@@ -184,19 +184,19 @@ namespace Ixvera.Ctlrsvc.Audit
           if (mCurrent.LiveExportEnabled != mPending.LiveExportEnabled)
           {
             exportSettingsChanged = true;
-            mExportConfig.SetBooleanAttribute(92, mPending.LiveExportEnabled);
+            mExportConfig.SetBooleanAttribute((int)Attributes.ATTR_ATTR_ENABLED, mPending.LiveExportEnabled);
           }
 
           if (mCurrent.LiveExportHostName != mPending.LiveExportHostName)
           {
             exportSettingsChanged = true;
-            mExportConfig.SetStringAttribute(302, mPending.LiveExportHostName);
+            mExportConfig.SetStringAttribute((int)Attributes.ATTR_SERVERNAME, mPending.LiveExportHostName);
           }
 
           if (mCurrent.LiveExportPort != mPending.LiveExportPort)
           {
             exportSettingsChanged = true;
-            mExportConfig.SetIntAttribute(231, mPending.LiveExportPort);
+            mExportConfig.SetIntAttribute((int)Attributes.ATTR_PORT, mPending.LiveExportPort);
           }
 
           if (mCurrent.LiveExportProtocol != mPending.LiveExportProtocol)
@@ -205,11 +205,11 @@ namespace Ixvera.Ctlrsvc.Audit
             switch (mPending.LiveExportProtocol)
             {
               case LiveExport.ProtocolType.SyslogUDP:
-                mExportConfig.SetIntAttribute(291, (int)RemChannelEnum.RES_PROT_SYSLOG_UDP);
+                mExportConfig.SetIntAttribute((int)Attributes.ATTR_PROTOCOL, (int)RemChannelEnum.RES_PROT_SYSLOG_UDP);
                 break;
 
               case LiveExport.ProtocolType.SyslogTCP:
-                mExportConfig.SetIntAttribute(291, (int)RemChannelEnum.RES_PROT_SYSLOG_TCP);
+                mExportConfig.SetIntAttribute((int)Attributes.ATTR_PROTOCOL, (int)RemChannelEnum.RES_PROT_SYSLOG_TCP);
                 break;
             }
           }
