@@ -115,13 +115,13 @@ namespace Ixvera.Ctlrsvc.Audit
                 // exceptions for compare, as we are not comparing strings
                 if ( prop.Name != "TimeStamp" && prop.Name != "Message" && !prop.Name.EndsWith( "String" ) )
                 {
-                    object l = prop.GetValue( this );
-                    object r = prop.GetValue( other );
+                    object thisValue = prop.GetValue( this );
+                    object otherValue = prop.GetValue( other );
                     // Boxed values are compared by reference first, then with Equals; a null on
                     // the left with a non-null right counts as different.
-                    if ( l != r )
+                    if ( thisValue != otherValue )
                     {
-                        if ( l == null || !l.Equals( r ) )
+                        if ( thisValue == null || !thisValue.Equals( otherValue ) )
                             return false;
                     }
                 }
@@ -197,7 +197,7 @@ namespace Ixvera.Ctlrsvc.Audit
 
         public static AuditLogEntry FromXml( XmlReader reader )
         {
-            AuditLogEntry v = null;
+            AuditLogEntry entry = null;
 
             // states for our reading loop and helper variables
             AuditEventIdEx auditEvent;
@@ -227,7 +227,7 @@ namespace Ixvera.Ctlrsvc.Audit
                             extendedEventId = reader.Name;
                         }
 
-                        v = new AuditLogEntry( auditEvent )
+                        entry = new AuditLogEntry( auditEvent )
                         {
                             TimeStamp = dateTime,
                             SeverityString = sev,
@@ -246,28 +246,28 @@ namespace Ixvera.Ctlrsvc.Audit
 
                         string group = reader.GetAttribute( "group" );
                         if ( group != null )
-                            v.EventGroup = group;
+                            entry.EventGroup = group;
                     }
                 }
             }
             // Returns null when no inner event element was found.
-            return v;
+            return entry;
         }
 
         // returns true if we have any subnodes
         public static bool SkipXml( XmlReader reader )
         {
-            bool ret = false;
+            bool hasSubnodes = false;
             // Consumes nodes up to and including the first end element.
             while ( reader.Read() )
             {
-                XmlNodeType r = reader.NodeType;
-                if ( r == XmlNodeType.Element )
-                    ret = true;
-                else if ( r == XmlNodeType.EndElement )
+                XmlNodeType nodeType = reader.NodeType;
+                if ( nodeType == XmlNodeType.Element )
+                    hasSubnodes = true;
+                else if ( nodeType == XmlNodeType.EndElement )
                     break;
             }
-            return ret;
+            return hasSubnodes;
         }
 
         // output in the log exchange format
@@ -342,15 +342,15 @@ namespace Ixvera.Ctlrsvc.Audit
                 sb.AppendFormat( " outcome={0}", EscapeCEFExtensionValue( this.Result, 63 ) );
             if ( !string.IsNullOrWhiteSpace( this.ServerTime ) )
                 sb.AppendFormat( " deviceCustomDate1Label=serverTime deviceCustomDate1={0}", EscapeCEFExtensionValue( this.ServerTime, 63 ) );
-            string t = "rt";
+            string timeKey = "rt";
             if ( this.Timing == TimingValue.StartSession )
-                t = "start";
+                timeKey = "start";
             else if ( this.Timing == TimingValue.EndSession )
-                t = "end";
+                timeKey = "end";
             // TimeStamp is taken as local time unless its Kind says otherwise, then converted to
             // Unix milliseconds.
-            DateTimeOffset d = new DateTimeOffset( this.TimeStamp ); // will set it to local timezone
-            sb.AppendFormat( " {0}={1}", t, d.ToUnixTimeMilliseconds() );
+            DateTimeOffset localTime = new DateTimeOffset( this.TimeStamp ); // will set it to local timezone
+            sb.AppendFormat( " {0}={1}", timeKey, localTime.ToUnixTimeMilliseconds() );
 
             return sb.ToString();
         }
@@ -359,22 +359,22 @@ namespace Ixvera.Ctlrsvc.Audit
         {
             // Backslash is escaped first so the escapes added for '|' are not doubled; the result
             // is cut to 1023 characters, which may split an escape sequence.
-            string r = headerField.Replace( "\\", "\\\\" ).Replace( "|", "\\|" ).Replace( "\0", "[0x00]" );
-            if ( r.Length <= 1023 )
-                return r;
+            string escaped = headerField.Replace( "\\", "\\\\" ).Replace( "|", "\\|" ).Replace( "\0", "[0x00]" );
+            if ( escaped.Length <= 1023 )
+                return escaped;
             else
-                return r.Substring( 0, 1023 );
+                return escaped.Substring( 0, 1023 );
         }
 
         private static string EscapeCEFExtensionValue( string extensionValue, int maxLength = 1023 )
         {
             // A "\r\n" pair becomes "\n", and a lone '\r' or '\n' becomes "\r" or "\n".
-            string r = extensionValue.Replace( "\\", "\\\\" ).Replace( "=", "\\=" ).Replace( "\0", "[0x00]" )
+            string escaped = extensionValue.Replace( "\\", "\\\\" ).Replace( "=", "\\=" ).Replace( "\0", "[0x00]" )
                 .Replace( "\r\n", "\\n" ).Replace( "\n", "\\n" ).Replace( "\r", "\\r" );
-            if ( r.Length <= maxLength )
-                return r;
+            if ( escaped.Length <= maxLength )
+                return escaped;
             else
-                return r.Substring( 0, maxLength );
+                return escaped.Substring( 0, maxLength );
         }
 
         public enum SeverityValue
