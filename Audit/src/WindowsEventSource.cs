@@ -275,10 +275,10 @@ internal class WindowsEventSource : AuditEventSource
         }
 
         // Local time is used when the record has no creation time.
-        DateTime now = evt.TimeCreated.HasValue ? evt.TimeCreated.Value : DateTime.Now;
+        DateTime timeCreated = evt.TimeCreated.HasValue ? evt.TimeCreated.Value : DateTime.Now;
         var auditEvent = new AuditLogEntry(AuditEventIdEx.Extended)
         {
-            TimeStamp = now,
+            TimeStamp = timeCreated,
             Severity = AuditLogEntry.SeverityValue.Low,
             ExtendedEventId = evt.Id.ToString(),
             EventGroup = evt.LogName,
