@@ -25,11 +25,11 @@ namespace PersistentCircular
         {
             T returnValue = null;
 
-            using (FileStream sr = File.OpenRead(fileName))
+            using (FileStream stream = File.OpenRead(fileName))
             {
                 try
                 {
-                    returnValue = new XmlSerializer(typeof(T)).Deserialize(sr) as T;
+                    returnValue = new XmlSerializer(typeof(T)).Deserialize(stream) as T;
                 }
                 catch (Exception)
                 {
@@ -42,10 +42,10 @@ namespace PersistentCircular
         public void Save<T>(string fileName) where T : PersistableObject
         {
             // FileMode.Create truncates an existing file before writing.
-            using (FileStream sr = new FileStream(fileName, FileMode.Create))
+            using (FileStream stream = new FileStream(fileName, FileMode.Create))
             {
-                new XmlSerializer(typeof(T)).Serialize(sr, this);
-                sr.Flush();
+                new XmlSerializer(typeof(T)).Serialize(stream, this);
+                stream.Flush();
             }
         }
     }
