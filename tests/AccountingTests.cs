@@ -20,7 +20,7 @@ using SystemConfig = Ixvera.IFace.Systemconfig.SystemConfig;
 using SystemConfigConnector = Ixvera.IFace.Systemconfig.SystemConfigConnector;
 
 /// <summary>
-/// Jobs 9-14: the accounting service as a client reaches it, with the modules started by the
+/// The accounting service as a client reaches it, with the modules started by the
 /// host. Each test puts the accounting settings it changes back to the seed's.
 /// </summary>
 [Collection("Host")]
@@ -53,10 +53,10 @@ public class AccountingTests
         mFixture = fixture;
     }
 
-    #region Jobs
+    #region Service calls
 
     [Fact]
-    public void Job09_SessionSettingsReadBackWhatWasSet()
+    public void SessionSettingsReadBackWhatWasSet()
     {
         var session = Session();
         string folder = NewFolder();
@@ -79,7 +79,7 @@ public class AccountingTests
     }
 
     [Fact]
-    public void Job10_AccountIdsAreCheckedAgainstTheList()
+    public void AccountIdsAreCheckedAgainstTheList()
     {
         var session = Session();
         try
@@ -98,7 +98,7 @@ public class AccountingTests
     }
 
     [Fact]
-    public void Job11_AccountIdFileReplacesTheListAndIsWrittenBack()
+    public void AccountIdFileReplacesTheListAndIsWrittenBack()
     {
         var session = Session();
         Assert.Equal(Result.OK, session.SetAccountidFile(IdFile(Header + "4313;OLD;Old;\n")));
@@ -119,7 +119,7 @@ public class AccountingTests
     }
 
     [Fact]
-    public void Job12_LicensedJobDataGoesToTheActiveLogFile()
+    public void LicensedJobDataGoesToTheActiveLogFile()
     {
         string folder = NewFolder();
         try
@@ -158,7 +158,7 @@ public class AccountingTests
     }
 
     [Fact]
-    public void Job13_SubscribedClientsHearChangesAndNewData()
+    public void SubscribedClientsHearChangesAndNewData()
     {
         string folder = NewFolder();
         var listener = new Listener();
@@ -191,7 +191,7 @@ public class AccountingTests
     }
 
     [Fact]
-    public void Job14_SettingsServerReadsAndWritesItsKeys()
+    public void SettingsServerReadsAndWritesItsKeys()
     {
         try
         {

@@ -23,7 +23,7 @@ using FirewallRule = Ixvera.IFace.Cosi.FirewallRule;
 using SettingItem = Ixvera.IFace.Persisti.SettingItem;
 
 /// <summary>
-/// Jobs 2-8 through a session and the settings server of the service the host started, and the
+/// The audit service through a session and the settings server of the service the host started, and the
 /// rules they rest on. Each test leaves the host started, live export off and the event channels
 /// empty.
 /// </summary>

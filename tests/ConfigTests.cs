@@ -11,7 +11,7 @@ using Ixvera.ctlrsvc.Persist.Types;
 using Xunit;
 
 /// <summary>
-/// Jobs 15–22: the AA configuration as a client reaches it, through the connector of the started
+/// The AA configuration as a client reaches it, through the connector of the started
 /// host. The store is shared by the whole process, so every test uses fresh names and reads what
 /// it wrote relative to what was there.
 /// </summary>
@@ -76,7 +76,6 @@ public class ConfigTests
         };
     }
 
-    // Job 15
     [Fact]
     public void LocalUserIsAddedReadUpdatedDisabledAndRemoved()
     {
@@ -127,7 +126,6 @@ public class ConfigTests
         Assert.False(found);
     }
 
-    // Job 16
     [Fact]
     public void GroupIsAddedUpdatedWithItsPrivilegesAndRemoved()
     {
@@ -150,7 +148,6 @@ public class ConfigTests
         Assert.Equal(EditGroupResult.GROUP_DOES_NOT_EXIST, mConfig.UpdateGroup(updated));
     }
 
-    // Job 17
     [Fact]
     public void MembershipGivesTheUsersGroupsAndPrivileges()
     {
@@ -179,7 +176,6 @@ public class ConfigTests
         Assert.Equal(new[] { groupB }, mConfig.GetUserGroupMembership(user));
     }
 
-    // Job 18
     [Fact]
     public void EmailAddressBookIsFilteredAddedDeletedAndWrittenAsAWholeList()
     {
@@ -235,7 +231,6 @@ public class ConfigTests
         File.Delete(path);
     }
 
-    // Job 19
     [Fact]
     public void SecuritySettingsReadBackWhatWasSet()
     {
@@ -286,7 +281,6 @@ public class ConfigTests
         Assert.Equal(14400, mConfig.GetOtpExpirationTimeInSeconds());
     }
 
-    // Job 20
     [Fact]
     public void DomainIsSavedReplacedByTheSameKeyReadAndDeleted()
     {
@@ -318,7 +312,6 @@ public class ConfigTests
         Assert.False(mConfig.GetDomainsFromRem().ContainsKey(key));
     }
 
-    // Job 21
     [Fact]
     public void HotfolderInputChannelIsOnWhileSmbOrWebdavSharingIsOn()
     {
@@ -342,7 +335,6 @@ public class ConfigTests
         return found;
     }
 
-    // Job 22
     [Fact]
     public void HotfolderIsAddedUpdatedWithAndWithoutAGroupListedAndDeleted()
     {

@@ -1,6 +1,6 @@
 // Stand-in for the controller's settings registry (a host part): the resource types, attribute ids
-// and stored enums of its tree. The numbers that the parts also use bare (resource types 7, 8, 9,
-// 10, 11, 13, 150, 151, 160, 201, 203; attributes 92, 127, 215, 231, 291, 302) keep those values.
+// and stored enums of its tree. Resource types 7, 8, 9, 10, 11, 13, 150, 151, 160, 201, 203 and
+// attributes 92, 127, 215, 231, 291, 302 have the registry's own numbers; the others are numbered freely.
 namespace Ixvera.ctlrsvc.Persist.Types
 {
     public enum Resources
