@@ -23,8 +23,8 @@ using FirewallRule = Ixvera.IFace.Cosi.FirewallRule;
 using SettingItem = Ixvera.IFace.Persisti.SettingItem;
 
 /// <summary>
-/// The audit service through a session and the settings server of the service the host started, and the
-/// rules they rest on. Each test leaves the host started, live export off and the event channels
+/// A session and the settings server of the audit service the host started, and the rules they
+/// rest on. Each test leaves the host started, live export off and the event channels
 /// empty.
 /// </summary>
 [Collection("Host")]
